@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using System.Text;
+using System.Collections;
+using MDEServer.Tools;
+using MDEServer.Data;
+using Microsoft.Win32;
+
+namespace MDEServer.Ixlevo
+{
+	/// <summary>
+	/// Summary description for IxlevoArtikelParser.
+	/// </summary>
+	public class IxlevoArtikelParser
+	{
+		/// <summary>
+		/// Input format: the first line is the device id, and every later line is one fixed-width
+		/// article record. An empty file throws below, because DeviceID stays null.
+		/// </summary>
+		internal void ProcessArtikelFile(string fullpath)
+		{
+			#region parse file
+			ArtStamm t = new ArtStamm();
+			ArrayList lines = new ArrayList();
+			using(FileStream fileStream = File.OpenRead(fullpath))
+			{
+				string s=null;
+				// The ERP files are written in the OEM code page, so it is read from the registry
+				// rather than using the default ANSI encoding.
+				RegistryKey codePageKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
+				int oemCodePage = int.Parse((string)codePageKey.GetValue("OEMCP"));
+				using(StreamReader reader = new StreamReader(fileStream, Encoding.GetEncoding(oemCodePage)))
+				{
+					// first line: device id
+					s=reader.ReadLine();
+					if (s!=null)
+					{
+						t.DeviceID = s;
+						s=reader.ReadLine();
+
+						// iterate all lines
+						while (s!=null)
+						{
+							LineParser line = new LineParser(s);
+							Artikel article = new Artikel();
+
+							article.ArtikelNr	= line.GetNext(25);
+							article.ArtikelText	= line.GetNext(30);
+							// Removes character 21. After a removal, i still advances, so a second
+							// character 21 right next to it is skipped and kept.
+							for (int i=0; i<article.ArtikelText.Length; i++)
+							{
+								char c = article.ArtikelText[i];
+								if (c==21)	// section symbol
+								{
+									article.ArtikelText = article.ArtikelText.Remove(i, 1);
+								}
+							}
+							article.ArtikelText = article.ArtikelText.Replace("ß", "");
+							// Field widths must match the export layout exactly:
+							// 25+30+5+1+1+8+9+9+9+8+8 = 113 characters per record.
+							article.MengenEinheit		= line.GetNext(5);	//Einheit
+							article.SeriennummerJN		= line.GetNext(1);
+							article.ChargeJN			= line.GetNext(1);
+							article.Lagerort			= line.GetNext(8);	//Lagerort
+							article.EkBetrag			= line.GetNextAsDecimal(9);
+							article.VkPreis1			= line.GetNextAsDecimal(9);
+							article.VkPreis2			= line.GetNextAsDecimal(9);
+							article.LagerAbbuchung		= line.GetNext(8);
+							article.LagerZugang			= line.GetNext(8);
+							lines.Add(article);
+							s=reader.ReadLine();
+						}
+					}
+				}
+			}
+			#endregion
+
+			#region write file
+			XmlSerializer s1 = new XmlSerializer(typeof(ArtStamm));
+
+			// file destination: <todevice>\<device>\ART-<name>.xml
+			string deviceDir = Configuration.ToDevice + "\\" + t.DeviceID.Trim();
+			string baseFull = Path.GetFullPath(Configuration.ToDevice + "\\");
+			string deviceFull = Path.GetFullPath(deviceDir + "\\");
+			// Rejects a device id such as "..\x" that would resolve outside the ToDevice folder.
+			if (!deviceFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
+			{
+				throw new IOException("Invalid device id: " + t.DeviceID);
+			}
+			if (!Directory.Exists(deviceDir))
+			{
+                Startup.Log("Creating " + deviceDir);
+				Directory.CreateDirectory(deviceDir);
+			}
+
+			string guid = System.Guid.NewGuid().ToString();
+			string filename=Path.GetFileNameWithoutExtension(fullpath);
+			// Drops the first four characters of the name, for example "ART_123" becomes "123". A
+			// name shorter than four characters throws.
+			t.ServerFileName = filename.Substring(4);
+
+			t.Saetze = (Artikel[])lines.ToArray(typeof(Artikel));
+			string deviceFile = deviceDir + "\\ART-" + t.ServerFileName + ".xml";
+			// OpenWrite does not truncate, so the old file is deleted first. Otherwise a shorter
+			// XML would leave stale bytes at the end.
+			if (File.Exists(deviceFile)) 
+			{
+				File.Delete(deviceFile);
+			}
+			using(FileStream f = File.OpenWrite(deviceFile))
+			{
+                Startup.Log("Writing " + deviceFile);
+				s1.Serialize(f, t);
+			}
+			filename = Path.GetFileName(fullpath);
+			if (File.Exists(Configuration.IncomingProcessed + "\\" + filename)) File.Delete (Configuration.IncomingProcessed + "\\" + filename);
+			File.Move(fullpath, Configuration.IncomingProcessed + "\\" + filename);
+			#endregion
+		}
+	}
+}

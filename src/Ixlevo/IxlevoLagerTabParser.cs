@@ -1,0 +1,107 @@
+using System;
+using System.Xml.Serialization;
+using System.Collections;
+using System.IO;
+using System.Windows.Forms;
+using System.Text;
+using Microsoft.Win32;
+
+namespace MDEServer.Ixlevo
+{
+	/// <summary>
+	/// Turns a storage-location export into a LAGER XML per device.
+	/// </summary>
+	public class IxlevoLagerTabParser
+	{
+
+
+		internal void ProcessLagerTabFile(string fullpath)
+		{
+			// create a name for the device configuration
+			LagerStamm ecs = new LagerStamm();
+
+			ArrayList eanCodes = new ArrayList();
+
+			using (FileStream stream = File.OpenRead(fullpath))
+			{
+				RegistryKey key = Registry.LocalMachine.OpenSubKey( @"SYSTEM\CurrentControlSet\Control\Nls\CodePage");
+				int oemCodePage = int.Parse( (string) key.GetValue("OEMCP"));
+				using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(oemCodePage)))
+				{
+					string line = reader.ReadLine();
+					if (line != null)
+					{
+						ecs.DeviceID = line;
+
+						line = reader.ReadLine();
+						while (line != null)
+						{
+							// There is no length check here, so any line shorter than 83
+							// characters, blank ones included, throws.
+							LineParser lp = new LineParser(line);
+							Lager ec = new Lager();
+							// Layout: 8 ID, 10 short name, 5 code, 60 description.
+							ec.LagerID = lp.GetNext(8);
+							ec.KurzName = lp.GetNext(10);
+							ec.Kuerzel = lp.GetNext(5);
+							ec.Bezeichnung = lp.GetNext(60);
+							
+							eanCodes.Add(ec);
+
+							// read the next line
+							line = reader.ReadLine();
+
+						}
+					}
+				}
+			}
+
+			XmlSerializer s = new XmlSerializer(typeof(LagerStamm));
+			// serialize it to the server location
+			string deviceFolder = Configuration.ToDevice + @"\" + ecs.DeviceID.Trim();
+			EnsureInside(Configuration.ToDevice, deviceFolder);
+
+			if (!Directory.Exists(deviceFolder))
+			{
+				Startup.Log("Creating " + deviceFolder);
+				Directory.CreateDirectory(deviceFolder);
+			}
+
+			// create a new guid for the file
+			string gfn = System.Guid.NewGuid().ToString();
+			// set the name in the structure, so we can come back and find it.
+			string filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
+			// Use this to find myself later.
+			ecs.ServerFileName = filename.Substring(9);
+			ecs.Saetze = (Lager[]) eanCodes.ToArray(typeof(Lager));
+
+			// Same input name gives the same output name, so a repeat replaces the earlier XML.
+			string newFile = deviceFolder + @"\" + @"LAGER-" + ecs.ServerFileName + @".xml";
+
+			if (File.Exists(newFile))
+			{
+				File.Delete(newFile);
+			}
+			using (FileStream stream = File.OpenWrite(newFile))
+			{
+				Startup.Log("Writing " + newFile);
+				// serialize it to the server location
+				s.Serialize(stream, ecs);
+			}
+			filename = Path.GetFileName(fullpath);
+			if (File.Exists(Configuration.IncomingProcessed + @"\" + filename))
+				File.Delete(Configuration.IncomingProcessed + @"\" + filename);
+			File.Move(fullpath, Configuration.IncomingProcessed + @"\" + filename);
+
+
+		}
+
+		private static void EnsureInside(string baseFolder, string path)
+		{
+			string root = Path.GetFullPath(baseFolder + @"\").TrimEnd('\\') + @"\";
+			string full = Path.GetFullPath(path).TrimEnd('\\') + @"\";
+			if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+				throw new IOException("Path is outside of " + baseFolder + ": " + path);
+		}
+	}
+}
