@@ -336,6 +336,8 @@ namespace MDEServer
         /// </summary>
         private static bool IsFileReadyToMove(string filename)
         {
+            // The file is looked up under its real name, since the file system may be case-sensitive.
+            FileInfo fi = new FileInfo(filename);
             filename = filename.ToUpper();
             int cnt = 0;
             int filesize = 0;
@@ -350,7 +352,6 @@ namespace MDEServer
                 filesize = (int)_filesizes[filename];
             }
 
-            FileInfo fi = new FileInfo(filename);
             // The length is cast to int, so files over 2 GB would wrap.
             int bytes = (int)fi.Length;
 

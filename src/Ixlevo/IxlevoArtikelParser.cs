@@ -3,8 +3,6 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Text;
 using System.Collections;
-using MDEServer.Tools;
-using MDEServer.Data;
 using Microsoft.Win32;
 
 namespace MDEServer.Ixlevo

@@ -117,8 +117,8 @@ namespace MDEServer.Ixlevo
 
 		private static void EnsureInside(string baseFolder, string path)
 		{
-			string root = Path.GetFullPath(baseFolder + @"\").TrimEnd('\\') + @"\";
-			string full = Path.GetFullPath(path).TrimEnd('\\') + @"\";
+			string root = Path.GetFullPath(baseFolder + @"\").TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+			string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 			if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
 				throw new IOException("Path is outside of " + baseFolder + ": " + path);
 		}

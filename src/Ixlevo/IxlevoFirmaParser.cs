@@ -155,10 +155,10 @@ namespace MDEServer.Ixlevo
 
 		private static void EnsureInside(string baseFolder, string path)
 		{
-			// Both paths get exactly one trailing backslash so "Dev" does not count as inside
+			// Both paths get exactly one trailing separator so "Dev" does not count as inside
 			// "Devices".
-			string root = Path.GetFullPath(baseFolder + @"\").TrimEnd('\\') + @"\";
-			string full = Path.GetFullPath(path).TrimEnd('\\') + @"\";
+			string root = Path.GetFullPath(baseFolder + @"\").TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+			string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 			if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
 				throw new IOException("Path is outside of " + baseFolder + ": " + path);
 		}

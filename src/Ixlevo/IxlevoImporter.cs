@@ -3,8 +3,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Resources;
-using MDEServer.Tools;
-using MDEServer.Data;
 using Microsoft.Win32;
 
 namespace MDEServer.Ixlevo

@@ -1,0 +1,49 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace MDEServer.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void HeadlessStartRunsEveryStepAndKeepsServing()
+        {
+            using (var server = new ServerProcess().Start())
+            {
+                server.WaitForLog("<ImportExportThread> / <Initialize> abgeschlossen");
+                server.WaitForLog("Lizenzabfrage");
+                string log = server.Log();
+                Assert.Contains("Starte Server.", log);
+                Assert.Contains("Schnittstelle OK: MDEServer.Ixlevo.IxlevoImporter", log);
+                Assert.Contains("Schnittstelle OK: MDEServer.Ixlevo.IxlevoExporter", log);
+                Assert.Contains("Laden der Datei: MDEBwExKonfig.xml", log);
+                Assert.DoesNotContain("Es sind Fehler aufgetreten", log);
+                Thread.Sleep(1000);
+                Assert.True(server.Running);
+                using (var client = new TcpClient("127.0.0.1", server.Port))
+                    Assert.True(client.Connected);
+            }
+        }
+    
+        [Fact]
+        public void ShowGuiOpensTheStatusWindow()
+        {
+            using (var server = new ServerProcess().Start("/SHOWGUI", gui: true))
+            {
+                string windows = "";
+                server.WaitFor(() =>
+                {
+                    var p = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree -display :" + (100 + server.Port % 400)) { UseShellExecute = false, RedirectStandardOutput = true });
+                    windows = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    return windows.Contains("MDE Server 21.02.2020");
+                }, 30, "the status window");
+                Thread.Sleep(1000);
+                Assert.True(server.Running);
+                Assert.DoesNotContain("Es sind Fehler aufgetreten", server.Log());
+            }
+        }
+}
+}
