@@ -99,6 +99,8 @@ namespace MDEServer.Tests
             _proc.BeginOutputReadLine();
             _proc.BeginErrorReadLine();
             WaitForLog("Server läuft.");
+            WaitForLog("<Initialize> abgeschlossen");
+            WaitForLog("Lizenzabfrage");
             return this;
         }
 
@@ -150,6 +152,15 @@ namespace MDEServer.Tests
             string dir = Path.Combine(DataPath("Incoming/New"), subfolder);
             Directory.CreateDirectory(dir);
             File.Move(tmp, Path.Combine(dir, name));
+        }
+
+        /// <summary>Places a captured document in FromDevice/Processing and returns its path in Processed.</summary>
+        public string Export(Document doc, string name)
+        {
+            string tmp = Path.Combine(Root, name);
+            TestData.WriteXml(doc, tmp);
+            File.Move(tmp, DataPath("FromDevice/Processing/" + name));
+            return "FromDevice/Processed/" + name;
         }
 
         public void Dispose()

@@ -1,4 +1,7 @@
+using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -43,6 +46,29 @@ namespace MDEServer.Tests
                 Thread.Sleep(1000);
                 Assert.True(server.Running);
                 Assert.DoesNotContain("Es sind Fehler aufgetreten", server.Log());
+            }
+        }
+
+        [Fact]
+        public void PurgeDeletesOldFilesFourFolderLevelsDeep()
+        {
+            using (var server = new ServerProcess())
+            {
+                string[] old = { "../app/LogFiles/alt.log", "ToDevice/a/b/c/d/alt.xml", "FromDevice/alt.xml", "Incoming/alt.txt", "Outcoming/dtaArchiv/alt.dta" };
+                string[] kept = { "ToDevice/a/b/c/d/e/alt.xml", "Outcoming/alt.dta" };
+                foreach (string f in old.Concat(kept))
+                {
+                    string path = server.DataPath(f);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllText(path, "x");
+                    File.SetLastWriteTime(path, DateTime.Now.AddDays(-91));
+                }
+                File.WriteAllText(server.DataPath("Incoming/neu.txt"), "x");
+                server.Start();
+                foreach (string f in old)
+                    Assert.False(File.Exists(server.DataPath(f)), f);
+                foreach (string f in kept.Concat(new[] { "Incoming/neu.txt" }))
+                    Assert.True(File.Exists(server.DataPath(f)), f);
             }
         }
 }
