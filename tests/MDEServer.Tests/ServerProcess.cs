@@ -139,6 +139,18 @@ namespace MDEServer.Tests
             return full;
         }
 
+        /// <summary>Waits until a file below the data folder reads as a whole XML object.</summary>
+        public T WaitForXml<T>(string relative, int seconds = 30)
+        {
+            T result = default(T);
+            WaitFor(() =>
+            {
+                try { result = TestData.ReadXml<T>(DataPath(relative)); return true; }
+                catch (Exception) { return false; }
+            }, seconds, relative);
+            return result;
+        }
+
         public string ReadOem(string relative)
         {
             return File.ReadAllText(DataPath(relative), Oem);
