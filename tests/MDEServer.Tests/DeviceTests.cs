@@ -7,24 +7,16 @@ using Xunit;
 
 namespace MDEServer.Tests
 {
-    public sealed class DeviceServer : IDisposable
+    public sealed class DeviceServer : ServerFixture
     {
-        static readonly object Lock = new object();
-        static bool _channel;
-        public readonly ServerProcess Server = new ServerProcess().Start();
         public readonly MDECommunication Client;
 
         public DeviceServer()
         {
-            lock (Lock)
-            {
-                if (!_channel) ChannelServices.RegisterChannel(new TcpClientChannel(), false);
-                _channel = true;
-            }
+            Server.Start();
+            ChannelServices.RegisterChannel(new TcpClientChannel(), false);
             Client = (MDECommunication)Activator.GetObject(typeof(MDECommunication), "tcp://127.0.0.1:" + Server.Port + "/MDECommunication.rem");
         }
-
-        public void Dispose() { Server.Dispose(); }
     }
 
     /// <summary>The calls a device makes, over the server's real tcp Remoting channel.</summary>

@@ -6,10 +6,8 @@ using static MDEServer.Tests.TestData;
 
 namespace MDEServer.Tests
 {
-    public sealed class OptionServer : IDisposable
+    public sealed class OptionServer : ServerFixture
     {
-        public readonly ServerProcess Server = new ServerProcess();
-
         public OptionServer()
         {
             Server.AppSettings["OutcomingMitDtaDateiId"] = "J";
@@ -19,8 +17,6 @@ namespace MDEServer.Tests
             s["BoxBelBestellsystem"] = "true"; s["BwBediener"] = "07"; s["OrdnerIxlevoMandant"] = Server.DataPath("Mandant");
             Server.Start();
         }
-
-        public void Dispose() { Server.Dispose(); }
     }
 
     /// <summary>The export options and layouts that the settings switch on.</summary>

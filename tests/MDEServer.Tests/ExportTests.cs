@@ -7,10 +7,8 @@ using static MDEServer.Tests.TestData;
 
 namespace MDEServer.Tests
 {
-    public sealed class ExportServer : IDisposable
+    public sealed class ExportServer : ServerFixture
     {
-        public readonly ServerProcess Server = new ServerProcess();
-
         public ExportServer()
         {
             var s = Server.Settings;
@@ -24,8 +22,6 @@ namespace MDEServer.Tests
             s["BoxInvLager"] = "true"; s["BelNrLieferant"] = "80000";
             Server.Start();
         }
-
-        public void Dispose() { Server.Dispose(); }
     }
 
     /// <summary>Captured documents placed in FromDevice\Processing of a running server.</summary>

@@ -6,10 +6,8 @@ using static MDEServer.Tests.TestData;
 
 namespace MDEServer.Tests
 {
-    public sealed class ImportServer : IDisposable
+    public sealed class ImportServer : ServerFixture
     {
-        public readonly ServerProcess Server = new ServerProcess();
-
         public ImportServer()
         {
             // A billing licence file whose code does not fit its hardware id.
@@ -17,8 +15,6 @@ namespace MDEServer.Tests
                 "[Abrechnung]\r\nHardwareId=ABCD-1234-EFGH\r\nLizenzCodeAuto=0000-0000-0000\r\n[Ende]\r\n");
             Server.Start();
         }
-
-        public void Dispose() { Server.Dispose(); }
     }
 
     /// <summary>ERP files dropped into Incoming\New of a running server.</summary>

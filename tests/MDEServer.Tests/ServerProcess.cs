@@ -199,4 +199,12 @@ namespace MDEServer.Tests
             return dir;
         }
     }
+
+    /// <summary>One server shared by the tests of a class; the subclass sets it up and starts it.</summary>
+    public abstract class ServerFixture : IDisposable
+    {
+        public readonly ServerProcess Server = new ServerProcess();
+
+        public void Dispose() { Server.Dispose(); }
+    }
 }
