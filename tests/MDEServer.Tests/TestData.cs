@@ -15,12 +15,11 @@ namespace MDEServer.Tests
         }
 
         /// <summary>One position line of a BELPOS export in its fixed-width layout.</summary>
-        public static string Belpos(string artikel, string belegart, string belegNr, string pos, string menge,
-            string gewichtJN = "N", string kartonVergleichJN = "N", string chargeJN = "N", string adresse = "10001")
+        public static string Belpos(string artikel, string belegart, string belegNr, string pos, string menge, string gewichtJN = "N")
         {
-            return F(artikel, 25) + F("01", 2) + F(belegart, 1) + F(belegNr, 8) + F("007", 3) + F(adresse, 8)
+            return F(artikel, 25) + F("01", 2) + F(belegart, 1) + F(belegNr, 8) + F("007", 3) + F("10001", 8)
                 + F(pos, 6) + F(pos, 6) + F("Text " + artikel, 30) + F("L1", 8) + F(menge, 8) + F(menge, 8)
-                + F("Stk", 5) + F(chargeJN, 1) + F(gewichtJN, 1) + F(menge, 8) + F(kartonVergleichJN, 1) + F("", 1)
+                + F("Stk", 5) + F("N", 1) + F(gewichtJN, 1) + F(menge, 8) + F("N", 1) + F("", 1)
                 + F("1", 4) + F("1,50", 10) + F("2,50", 10) + F("LB-1", 12) + F("ID1", 8) + F("FREI1", 12) + F("FREI2", 12);
         }
 
@@ -44,9 +43,9 @@ namespace MDEServer.Tests
             };
         }
 
-        public static ErfassungsVorgang Erf(string charge, decimal menge, int palette = 1, int kartons = 1)
+        public static ErfassungsVorgang Erf(string charge, decimal menge, int palette = 1)
         {
-            return new ErfassungsVorgang(charge, menge, kartons, palette, "DE", "P9", 0);
+            return new ErfassungsVorgang(charge, menge, 1, palette, "DE", "P9", 0);
         }
 
         public static void WriteXml<T>(T obj, string path)
