@@ -79,30 +79,26 @@ namespace MDEServer.Tests
             var psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(App, "MDEServer.exe") + "\" " + args)
             {
                 UseShellExecute = false,
-                WorkingDirectory = Data,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                WorkingDirectory = Data
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(RepoRoot, "stubs/registry");
             psi.EnvironmentVariables["LANG"] = "de_DE.UTF-8";
             if (gui)
             {
-                int display = 100 + Port % 400;
-                _xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + display + " -screen 0 1024x768x24") { UseShellExecute = false });
-                psi.EnvironmentVariables["DISPLAY"] = ":" + display;
+                _xvfb = Process.Start(new ProcessStartInfo("Xvfb", Display + " -screen 0 1024x768x24") { UseShellExecute = false });
+                psi.EnvironmentVariables["DISPLAY"] = Display;
                 Thread.Sleep(1000);
             }
             _proc = Process.Start(psi);
-            _proc.OutputDataReceived += (s, e) => { };
-            _proc.ErrorDataReceived += (s, e) => { };
-            _proc.BeginOutputReadLine();
-            _proc.BeginErrorReadLine();
             WaitForLog("Server läuft.");
             WaitForLog("<Initialize> abgeschlossen");
             WaitForLog("Lizenzabfrage");
             return this;
         }
+
+        /// <summary>The X display of the status window when the server is started with gui.</summary>
+        public string Display { get { return ":" + (100 + Port % 400); } }
 
         public bool Running { get { return _proc != null && !_proc.HasExited; } }
 

@@ -38,7 +38,7 @@ namespace MDEServer.Tests
                 string windows = "";
                 server.WaitFor(() =>
                 {
-                    var p = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree -display :" + (100 + server.Port % 400)) { UseShellExecute = false, RedirectStandardOutput = true });
+                    var p = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree -display " + server.Display) { UseShellExecute = false, RedirectStandardOutput = true });
                     windows = p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
                     return windows.Contains("MDE Server 21.02.2020");
