@@ -56,8 +56,12 @@ namespace MDEServer.Ixlevo
             // last three characters are replaced by "tab", so "bel.dta" gives "bel.tab".
             string fullpathTab=_fullpath.Substring(0,_fullpath.Length-3) + "tab";
             // Leftovers from an earlier run must be gone before the renames below, because
-            // File.Move does not overwrite.
+            // File.Move does not overwrite, and so must the temp files of a document that failed,
+            // because the writers open them with File.OpenWrite, which does not truncate.
             if (File.Exists(fullpathTab)) File.Delete(fullpathTab);
+            if (File.Exists(fullpath + ".tmp")) File.Delete(fullpath + ".tmp");
+            if (File.Exists(fullpath + ".tmpPal")) File.Delete(fullpath + ".tmpPal");
+            if (File.Exists(fullpathTab + ".tmp")) File.Delete(fullpathTab + ".tmp");
             // delete old DTA files first
             if (File.Exists(fullpath))
             {
@@ -148,10 +152,13 @@ namespace MDEServer.Ixlevo
             // the pallet document to fullpath + ".tmpPal". When both exist, the pallet lines are
             // appended to the list file. The final DTA then holds the list document followed by
             // the pallet document. The .tmpPal file is removed so the moves below do not touch it.
+            // Both files are read and written in the OEM code page that their writers use.
             if (File.Exists(fullpath + ".tmp") && File.Exists(fullpath + ".tmpPal"))
             {
-                StreamReader sr = new StreamReader(fullpath + ".tmpPal", System.Text.Encoding.Default);
-                StreamWriter swPal = new StreamWriter(fullpath + ".tmp", true, System.Text.Encoding.Default);
+                RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
+                System.Text.Encoding oem = System.Text.Encoding.GetEncoding(int.Parse((string)key.GetValue("OEMCP")));
+                StreamReader sr = new StreamReader(fullpath + ".tmpPal", oem);
+                StreamWriter swPal = new StreamWriter(fullpath + ".tmp", true, oem);
                 swPal.Write(sr.ReadToEnd());
                 sr.Close();
                 swPal.Close();
@@ -1364,28 +1371,28 @@ namespace MDEServer.Ixlevo
                         }
                         htChargen[ev.Charge] = ch;
                     }
-                    foreach (string s in htChargen.Keys)
-                    {
-                        if (s.Length > 0)
-                        {
-                            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
-                            ldta.Add("UEBER");
-                            ldta.Add("N");
-                            ldta.Add("SKZ");
-                            ldta.Add("DBP25");
-                            ldta.Add("PROT");
-                            ldta.Add("J");
-                            ldta.Add("aa", prot);
-                            ldta.Add("a001", ln.Artikelnummer);
-                            ldta.Add("a006", s);
-                            decimal ch = (decimal)htChargen[s];
-                            ldta.Add("a004", ch.ToString().Replace(",0000", ""));
-                            ldta.Add("a011", "J");
-                            if (ln.ChargeJN == "S") ldta.Add("a028", "1"); //Seriennummer
-                            if (ln.ChargeJN == "J") ldta.Add("a028", "2"); //Chargennummer
-                            wrt.WriteLine(ldta.GetLine());
-                        }
-                    }
+                }
+            }
+            foreach (string s in htChargen.Keys)
+            {
+                if (s.Length > 0)
+                {
+                    IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
+                    ldta.Add("UEBER");
+                    ldta.Add("N");
+                    ldta.Add("SKZ");
+                    ldta.Add("DBP25");
+                    ldta.Add("PROT");
+                    ldta.Add("J");
+                    ldta.Add("aa", prot);
+                    ldta.Add("a001", ln.Artikelnummer);
+                    ldta.Add("a006", s);
+                    decimal ch = (decimal)htChargen[s];
+                    ldta.Add("a004", ch.ToString().Replace(",0000", ""));
+                    ldta.Add("a011", "J");
+                    if (ln.ChargeJN == "S") ldta.Add("a028", "1"); //Seriennummer
+                    if (ln.ChargeJN == "J") ldta.Add("a028", "2"); //Chargennummer
+                    wrt.WriteLine(ldta.GetLine());
                 }
             }
         }

@@ -117,16 +117,19 @@ namespace MDEServer.Tests
         [Fact]
         public void InventoryPreCaptureAndBookingWithCharges()
         {
-            Document pre = Doc("B", "V", "29", Line("4711", 1, 12, "J", Erf("C1", 7), Erf("C2", 5)));
+            Document pre = Doc("B", "V", "29", Line("4711", 1, 7, "J", Erf("C1", 7)), Line("4711", 2, 5, "J", Erf("C2", 5)));
             pre.AdresseNr = "14122026";
             pre.Frei2 = "12345678";
             pre.Frei1 = "ZL1";
             List<string[]> records = Export(pre);
             List<string[]> lines = Of(records, "DBP25");
             Assert.Equal("        2914.12.202612.34.5678ZL1", Field(lines[0], "aa"));
-            Assert.Equal(new[] { "4711", "12" }, new[] { Field(lines[0], "a001"), Field(lines[0], "a004") });
-            Assert.Equal(new[] { "4711      C1=7=2", "4711      C2=5=2" },
-                lines.Skip(1).Select(r => Field(r, "a006") + "=" + Field(r, "a004") + "=" + Field(r, "a028")).OrderBy(x => x));
+            Assert.Equal(new[] { "4711", "7", "5" }, new[] { Field(lines[0], "a001"), Field(lines[0], "a004"), Field(lines[3], "a004") });
+            // The charges of the article are summed over its lines and written once after each of them.
+            Assert.Equal(6, lines.Count);
+            foreach (int after in new[] { 1, 4 })
+                Assert.Equal(new[] { "4711      C1=7=2", "4711      C2=5=2" },
+                    lines.Skip(after).Take(2).Select(r => Field(r, "a006") + "=" + Field(r, "a004") + "=" + Field(r, "a028")).OrderBy(x => x));
 
             Document booking = Doc("B", "i", "30", Line("4711", 1, 3, "J", Erf("C1", 3)));
             booking.Frei2 = "12345678";
@@ -159,11 +162,15 @@ namespace MDEServer.Tests
         [Fact]
         public void ADocumentThatThrowsLandsInError()
         {
-            Document broken = Doc("B", "V", "39", Line("4711", 1, 1));
-            broken.AdresseNr = "1";
-            _server.WaitForFile("FromDevice/Error/" + Path.GetFileName(_server.Export(broken, "DEV--V39.xml")));
+            // A charge line captured without a charge throws after the document's files were begun.
+            Document broken = Doc("B", "L", "39", Line("4711", 1, 1, "J", Erf(null, 1)));
+            _server.WaitForFile("FromDevice/Error/" + Path.GetFileName(_server.Export(broken, "DEV--L39.xml")));
             _server.WaitForLog("Fehler <ProcessOutgoingFiles>");
-            Assert.False(File.Exists(_server.DataPath("FromDevice/Processed/DEV--V39.xml")));
+            Assert.False(File.Exists(_server.DataPath("FromDevice/Processed/DEV--L39.xml")));
+
+            DocumentLine device = Line("4711", 1, 1);
+            device.Frei1 = "PRJ1";
+            Assert.Equal(new[] { "PRJ" }, Export(Doc("B", "G", "40", device)).Select(r => Field(r, "SKZ")));
         }
     }
 }

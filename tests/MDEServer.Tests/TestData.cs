@@ -60,11 +60,11 @@ namespace MDEServer.Tests
                 return (T)new XmlSerializer(typeof(T)).Deserialize(fs);
         }
 
-        /// <summary>The records of a DTA or tab file, each split at its field separator.</summary>
+        /// <summary>The records of a DTA or tab file: tab lines split at the tab, all others at the DTA separator.</summary>
         public static List<string[]> Records(string content)
         {
             return content.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(l => l.Substring(1).Split(l[0])).ToList();
+                .Select(l => l.Substring(1).Split(l[0] == '\t' ? '\t' : '\u25A0')).ToList();
         }
 
         /// <summary>The value behind a keyword in a DTA record, without its trailing space.</summary>
