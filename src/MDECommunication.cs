@@ -26,7 +26,7 @@ namespace MDEServer
 		{
 			// Rejects path separators and dot names, so a device key or file name cannot step
 			// outside its own folder. A null name passes this check.
-			if (name != null && (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name == "." || name == ".."))
+			if (name != null && (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.IndexOf('\\') >= 0 || name == "." || name == ".."))
 				throw new ArgumentException("Invalid name: " + name);
 		}
 

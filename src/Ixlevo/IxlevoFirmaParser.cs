@@ -48,7 +48,7 @@ namespace MDEServer.Ixlevo
 							DeviceConfigurationEntry entry = new DeviceConfigurationEntry();
 							entry.Key = "PASSWORT";
 							// The checks trail the field ends by one, so a line of exactly 10
-							// characters fails this test and gets an empty password.
+							// characters passes this test and gets its password.
 							if (line.Length > 9)
 								entry.NewValue = lp.GetNext(10);
 							else
@@ -69,7 +69,7 @@ namespace MDEServer.Ixlevo
 							else
 								entry.LoginMitPersNrJNValue = "";
 							entry.KennwortInventur = "KENNWORT_INVENTUR";
-							if (line.Length > 14)
+							if (line.Length > 23)
 								entry.KennwortInventurValue = lp.GetNext(10);
 							else
 								entry.KennwortInventurValue = "";
@@ -79,7 +79,7 @@ namespace MDEServer.Ixlevo
 							else
 								entry.ButtonKonfigEndeVerbergenJNValue = "";
 							entry.SprachCode = "SPRACH_CODE";
-							if (line.Length > 25)
+							if (line.Length > 26)
 								entry.SprachCodeValue = lp.GetNext(2);
 							else
 								entry.SprachCodeValue = "";

@@ -127,6 +127,8 @@ namespace MDEServer.Tests
             Assert.ThrowsAny<Exception>(() => _client.ConfirmDocuments("..", new[] { "A200" }));
             Assert.ThrowsAny<Exception>(() => _client.ConfirmDocuments("DEVK", new[] { "../../FromDevice/x" }));
             Assert.ThrowsAny<Exception>(() => _client.GetNextDocuments("."));
+            Assert.ThrowsAny<Exception>(() => _client.ConfirmDocuments("..\\x", new[] { "A200" }));
+            Assert.False(Directory.Exists(_server.DataPath("x")));
         }
     }
 }

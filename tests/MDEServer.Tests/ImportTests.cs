@@ -88,6 +88,17 @@ namespace MDEServer.Tests
             Assert.Equal("INV", e.KennwortInventurValue);
             Assert.Equal("DE", e.SprachCodeValue);
             Assert.Equal("J", e.PosIndivFeldJNValue);
+
+            // Lines that end inside the inventory password or the language code leave those and later fields empty.
+            foreach (string line in new[] { F("GEHEIM", 10) + "12JNINV", F("GEHEIM", 10) + "12JN" + F("INV", 10) + "ND" })
+            {
+                _server.Drop("FIRMA" + line.Length + ".TXT", "DEV" + line.Length + "\r\n" + line + "\r\n");
+                _server.WaitForFile("Incoming/Processed/FIRMA" + line.Length + ".TXT");
+                file = Directory.GetFiles(_server.DataPath("ToDevice/DEV" + line.Length), "Configuration-*.xml").Single();
+                e = ReadXml<DeviceConfiguration>(file).Entries.Single();
+                Assert.Equal(new[] { "GEHEIM", "12", "", "" }, new[] { e.NewValue, e.ArtLaengeValue, e.SprachCodeValue, e.PosIndivFeldJNValue });
+            }
+            Assert.True(_server.Running);
         }
 
         [Fact]
