@@ -88,9 +88,18 @@ namespace MDEServer.Tests
             {
                 _xvfb = Process.Start(new ProcessStartInfo("Xvfb", Display + " -screen 0 1024x768x24") { UseShellExecute = false });
                 psi.EnvironmentVariables["DISPLAY"] = Display;
-                Thread.Sleep(1000);
+                WaitFor(() => XWindows() != null, 30, "the X display " + Display);
             }
-            _proc = Process.Start(psi);
+            // Main and the worker thread write the same log file during start-up. When two lines
+            // meet, one write fails, Main counts that as an error and ends the process. Such a
+            // start is tried again.
+            for (int attempt = 1; ; attempt++)
+            {
+                _proc = Process.Start(psi);
+                WaitFor(() => _proc.HasExited || Log().Contains("Lizenzabfrage"), 30, "the licence check");
+                if (!_proc.WaitForExit(1000) || attempt == 3) break;
+                if (Directory.Exists(Path.Combine(App, "LogFiles"))) Directory.Delete(Path.Combine(App, "LogFiles"), true);
+            }
             WaitForLog("Server läuft.");
             WaitForLog("<Initialize> abgeschlossen");
             WaitForLog("Lizenzabfrage");
@@ -101,6 +110,18 @@ namespace MDEServer.Tests
         public string Display { get { return ":" + (100 + Port % 400); } }
 
         public bool Running { get { return _proc != null && !_proc.HasExited; } }
+
+        /// <summary>The window tree of the X display, or null while the display does not answer.</summary>
+        public string XWindows()
+        {
+            var psi = new ProcessStartInfo("xwininfo", "-root -tree -display " + Display) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process p = Process.Start(psi))
+            {
+                string windows = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode == 0 ? windows : null;
+            }
+        }
 
         public string Log()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -13,8 +12,9 @@ namespace MDEServer.Tests
         [Fact]
         public void HeadlessStartRunsEveryStepAndKeepsServing()
         {
-            using (var server = new ServerProcess().Start())
+            using (var server = new ServerProcess())
             {
+                server.Start();
                 server.WaitForLog("<ImportExportThread> / <Initialize> abgeschlossen");
                 server.WaitForLog("Lizenzabfrage");
                 string log = server.Log();
@@ -33,16 +33,10 @@ namespace MDEServer.Tests
         [Fact]
         public void ShowGuiOpensTheStatusWindow()
         {
-            using (var server = new ServerProcess().Start("/SHOWGUI", gui: true))
+            using (var server = new ServerProcess())
             {
-                string windows = "";
-                server.WaitFor(() =>
-                {
-                    var p = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree -display " + server.Display) { UseShellExecute = false, RedirectStandardOutput = true });
-                    windows = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit();
-                    return windows.Contains("MDE Server 21.02.2020");
-                }, 30, "the status window");
+                server.Start("/SHOWGUI", gui: true);
+                server.WaitFor(() => (server.XWindows() ?? "").Contains("MDE Server 21.02.2020"), 30, "the status window");
                 Thread.Sleep(1000);
                 Assert.True(server.Running);
                 Assert.DoesNotContain("Es sind Fehler aufgetreten", server.Log());
@@ -71,5 +65,5 @@ namespace MDEServer.Tests
                     Assert.True(File.Exists(server.DataPath(f)), f);
             }
         }
-}
+    }
 }
