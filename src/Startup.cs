@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Runtime.Remoting;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 using System.IO;
@@ -618,8 +619,10 @@ namespace MDEServer
         /// <summary>
         /// Appends a timestamped line to LogFiles\MDEBServer.err in the program folder, creating
         /// the folder and file if needed. Unlike Log, it writes even when the configuration cannot
-        /// be read. It only rotates the file when the size limit could be read.
+        /// be read. It only rotates the file when the size limit could be read. Only one thread at a
+        /// time runs Err and Log, so their writes never meet in the shared file or LogDatei field.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Err(string info)
         {
             int GroesseLogDatei = 5;
@@ -705,8 +708,10 @@ namespace MDEServer
 
         /// <summary>
         /// Appends a timestamped line to LogFiles\MDEBServer.log. Lines are only written when
-        /// Configuration can be read; otherwise the message reaches ServerTrace only.
+        /// Configuration can be read; otherwise the message reaches ServerTrace only. Like Err, it
+        /// runs on one thread at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Log(string info)
         {
             int GroesseLogDatei = 5;
@@ -763,7 +768,7 @@ namespace MDEServer
                             }
                             // Each logged line pauses the calling thread for
                             // Configuration.CheckingInterval, so logging heavily slows the caller
-                            // down.
+                            // down, and every other thread that logs meanwhile waits as well.
                             Thread.Sleep(Configuration.CheckingInterval);
                         }
                     }

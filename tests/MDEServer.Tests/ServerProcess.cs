@@ -90,16 +90,7 @@ namespace MDEServer.Tests
                 psi.EnvironmentVariables["DISPLAY"] = Display;
                 WaitFor(() => XWindows() != null, 30, "the X display " + Display);
             }
-            // Main and the worker thread write the same log file during start-up. When two lines
-            // meet, one write fails, Main counts that as an error and ends the process. Such a
-            // start is tried again.
-            for (int attempt = 1; ; attempt++)
-            {
-                _proc = Process.Start(psi);
-                WaitFor(() => _proc.HasExited || Log().Contains("Lizenzabfrage"), 30, "the licence check");
-                if (!_proc.WaitForExit(1000) || attempt == 3) break;
-                if (Directory.Exists(Path.Combine(App, "LogFiles"))) Directory.Delete(Path.Combine(App, "LogFiles"), true);
-            }
+            _proc = Process.Start(psi);
             WaitForLog("Server läuft.");
             WaitForLog("<Initialize> abgeschlossen");
             WaitForLog("Lizenzabfrage");
