@@ -24,9 +24,8 @@ namespace MDEServer
 			try
 			{
 				// The class name comes from configuration and is resolved in the entry assembly
-				// with case ignored. An unknown name yields null rather than throwing, so the
-				// field can stay null and only fail later at first use.
-				_importer = (IImporter) Assembly.GetEntryAssembly().CreateInstance("MDEServer." + Configuration.Importer, true);
+				// with case ignored. An unknown name throws, so it is logged and flagged below.
+				_importer = (IImporter) Activator.CreateInstance(Assembly.GetEntryAssembly().GetType("MDEServer." + Configuration.Importer, true, true));
 				Startup.Log("Schnittstelle OK: " + _importer);
 				Thread.Sleep(100);
 			}
@@ -40,7 +39,7 @@ namespace MDEServer
 
 			try
 			{
-				_exporter = (IExporter) Assembly.GetEntryAssembly().CreateInstance("MDEServer." + Configuration.Exporter, true);
+				_exporter = (IExporter) Activator.CreateInstance(Assembly.GetEntryAssembly().GetType("MDEServer." + Configuration.Exporter, true, true));
 				Startup.Log("Schnittstelle OK: " + _exporter);
 				Thread.Sleep(100);
 			}
@@ -101,79 +100,97 @@ namespace MDEServer
 
             while (true)
             {
-                string directory = Configuration.IncomingProcessing;
-
-                // The importer only runs when no file failed to open or move. A locked file skips
-                // the whole batch until the next pass.
-                if (MoveIncomingFiles(Configuration.IncomingNew, false))
+                // A failed pass is logged and flagged like a failed document, and the worker goes
+                // on, so the export below and the next pass still run.
+                try
                 {
-                    _importer.ProcessFiles(Configuration.IncomingProcessing);
-                }
+                    string directory = Configuration.IncomingProcessing;
 
-                // Each subfolder of IncomingNew keeps its own name under IncomingProcessing, so
-                // the importer sees the files grouped by folder.
-                foreach (string subDirectory in Directory.GetDirectories(Configuration.IncomingNew))
-                {
-                    if (MoveIncomingFiles(subDirectory, true))
+                    // The importer only runs when no file failed to open or move. A locked file skips
+                    // the whole batch until the next pass.
+                    if (MoveIncomingFiles(Configuration.IncomingNew, false))
                     {
-                        string subDirectoryPart = "\\" + System.IO.Path.GetFileName(subDirectory);
-
-                        string processingDirectoryForFileprefix = Configuration.IncomingProcessing + subDirectoryPart;
-                        if (!Directory.Exists(processingDirectoryForFileprefix))
-                            Directory.CreateDirectory(processingDirectoryForFileprefix);
-                        _importer.ProcessFiles(processingDirectoryForFileprefix);
+                        _importer.ProcessFiles(Configuration.IncomingProcessing);
                     }
-                }
 
-                string path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-                string webConfig = System.IO.Path.Combine(path, "palm.xml");
-                // palm.xml is read again on every pass, so changes take effect without a restart.
-                // A missing file simply skips this step.
-                if (File.Exists(webConfig))
-                {
-                    using (FileStream fs = File.OpenRead(webConfig))
+                    // Each subfolder of IncomingNew keeps its own name under IncomingProcessing, so
+                    // the importer sees the files grouped by folder.
+                    foreach (string subDirectory in Directory.GetDirectories(Configuration.IncomingNew))
                     {
-                        XmlTextReader reader = new XmlTextReader(fs);
-                        // With a null resolver no external DTDs or entities are fetched.
-                        reader.XmlResolver = null;
-
-                        while (reader.Read())
+                        if (MoveIncomingFiles(subDirectory, true))
                         {
-                            if(reader.LocalName == "OrdnerIxleVo")
+                            string subDirectoryPart = "\\" + System.IO.Path.GetFileName(subDirectory);
+
+                            string processingDirectoryForFileprefix = Configuration.IncomingProcessing + subDirectoryPart;
+                            if (!Directory.Exists(processingDirectoryForFileprefix))
+                                Directory.CreateDirectory(processingDirectoryForFileprefix);
+                            _importer.ProcessFiles(processingDirectoryForFileprefix);
+                        }
+                    }
+
+                    string path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
+                    string webConfig = System.IO.Path.Combine(path, "palm.xml");
+                    // palm.xml is read again on every pass, so changes take effect without a restart.
+                    // A missing file simply skips this step.
+                    if (File.Exists(webConfig))
+                    {
+                        using (FileStream fs = File.OpenRead(webConfig))
+                        {
+                            XmlTextReader reader = new XmlTextReader(fs);
+                            // With a null resolver no external DTDs or entities are fetched.
+                            reader.XmlResolver = null;
+
+                            while (reader.Read())
                             {
-                                // Read moves to the text node inside the element; the second Read
-                                // then steps past it.
-                                reader.Read();
-                                ImportExport.ordnerIxleVo = reader.Value.ToString();
-                                reader.Read();
-                            }
-                            if(reader.LocalName == "ImpAutoBelegDta")
-                            {
-                                reader.Read();
-                                ImportExport.impAutoBelegDta = reader.Value.ToString();
-                                reader.Read();
-                            }
-                            if(reader.LocalName == "Ordner")
-                            {
-                                reader.Read();               
-                                string BueroOrdner = reader.Value.ToString();
-                                // This backup file is handed to the importer only once its size
-                                // has held still long enough, like the regular incoming files.
-                                if(File.Exists(BueroOrdner+@"\Backup\ScanAppDB.PDB"))
+                                if(reader.LocalName == "OrdnerIxleVo")
                                 {
-                                    if (IsFileReadyToMove(BueroOrdner + @"\Backup\ScanAppDB.PDB"))
+                                    // Read moves to the text node inside the element; the second Read
+                                    // then steps past it.
+                                    reader.Read();
+                                    ImportExport.ordnerIxleVo = reader.Value.ToString();
+                                    reader.Read();
+                                }
+                                if(reader.LocalName == "ImpAutoBelegDta")
+                                {
+                                    reader.Read();
+                                    ImportExport.impAutoBelegDta = reader.Value.ToString();
+                                    reader.Read();
+                                }
+                                if(reader.LocalName == "Ordner")
+                                {
+                                    reader.Read();               
+                                    string BueroOrdner = reader.Value.ToString();
+                                    // This backup file is handed to the importer only once its size
+                                    // has held still long enough, like the regular incoming files.
+                                    if(File.Exists(BueroOrdner+@"\Backup\ScanAppDB.PDB"))
                                     {
-                                        _importer.ProcessFile(BueroOrdner + @"\Backup\ScanAppDB.PDB");
-                                    }                                    
-                                }                                
-                                reader.Read();
+                                        if (IsFileReadyToMove(BueroOrdner + @"\Backup\ScanAppDB.PDB"))
+                                        {
+                                            _importer.ProcessFile(BueroOrdner + @"\Backup\ScanAppDB.PDB");
+                                        }                                    
+                                    }                                
+                                    reader.Read();
+                                }
                             }
                         }
                     }
                 }
+                catch (Exception except)
+                {
+                    Startup.Log("Fehler <ImportExportThread>: " + except.ToString());
+                    Startup.Fehler = true;
+                }
 
-                ProcessOutgoingFiles();
-                
+                try
+                {
+                    ProcessOutgoingFiles();
+                }
+                catch (Exception except)
+                {
+                    Startup.Log("Fehler <ProcessOutgoingFiles>: " + except.ToString());
+                    Startup.Fehler = true;
+                }
+
                 Thread.Sleep(Configuration.CheckingInterval);
             }
         }

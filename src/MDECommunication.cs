@@ -92,7 +92,7 @@ namespace MDEServer
 			// files have not already been moved.
 			try
 			{
-				// Errors while moving are swallowed, and the device still gets success.
+				// An error while moving reaches the device instead of a success.
 				foreach (Document doc in docs)
 				{
 					SafeMoveDocumentToProcessing(deviceKey, doc);
@@ -100,6 +100,7 @@ namespace MDEServer
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
@@ -135,8 +136,8 @@ namespace MDEServer
 			}
 			catch
 			{
-				// If the move fails, the source file is deleted and that document is dropped.
-				File.Delete(filename);
+				// If the move fails, the source file stays in \New and the error goes on.
+				throw;
 			}
 		}
 

@@ -544,6 +544,7 @@ namespace MDEServer
                 }
                 System.Console.WriteLine("..");
             }
+            PSaktiv.Close();
         }
 
         /// <summary>
@@ -642,8 +643,8 @@ namespace MDEServer
             if (!Directory.Exists(directory + "LogFiles"))
                 Directory.CreateDirectory(directory + "LogFiles");
 
-            // This also overwrites the shared LogDatei field. Log sets it back to the .log path on
-            // its next call.
+            // This also overwrites the shared LogDatei field. Log sets it back to the .log path
+            // after its own calls of Err.
             Startup.LogDatei = directory + "LogFiles\\MDEBServer.err";
 
             if (!File.Exists(LogDatei))
@@ -656,6 +657,7 @@ namespace MDEServer
                     // empty file.
                     regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                     int OEMcode = int.Parse(((String)regKey.GetValue("OEMCP")));
+                    regKey.Close();
                     using (StreamWriter sw = new StreamWriter(f, System.Text.Encoding.GetEncoding(OEMcode)))
                     {
                         sw.Close();
@@ -674,6 +676,7 @@ namespace MDEServer
                         Microsoft.Win32.RegistryKey regKey;
                         regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                         int OEMcode = int.Parse(((String)regKey.GetValue("OEMCP")));
+                        regKey.Close();
                         using (StreamWriter sw = new StreamWriter(f, System.Text.Encoding.GetEncoding(OEMcode)))
                         {
                             sw.WriteLine(datum + " " + zeit + " " + info);
@@ -692,12 +695,16 @@ namespace MDEServer
                     FileInfo logDatei = new FileInfo(LogDatei);
                     long logLaenge = logDatei.Length;
                     // The limit is in millions of bytes: GroesseLogDatei = 5 rotates once the file
-                    // exceeds 5,000,000 bytes. The old file is renamed to yyMMdd.err, and the next
-                    // call starts a new MDEBServer.err.
+                    // exceeds 5,000,000 bytes. The old file is appended to yyMMdd.err, so a second
+                    // rotation on the same day keeps the first, and the next call starts a new
+                    // MDEBServer.err.
                     if (logLaenge > (GroesseLogDatei * 1000000))
                     {
                         datum = DateTime.Now.ToString("yyMMdd");
-                        File.Move(LogDatei, directory + "LogFiles\\" + datum + ".err");
+                        using (FileStream tag = new FileStream(directory + "LogFiles\\" + datum + ".err", FileMode.Append, FileAccess.Write))
+                        using (FileStream alt = File.OpenRead(LogDatei))
+                            alt.CopyTo(tag);
+                        File.Delete(LogDatei);
                     }
                 }
             }
@@ -741,6 +748,7 @@ namespace MDEServer
                     Microsoft.Win32.RegistryKey regKey;
                     regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                     int OEMcode = int.Parse(((String)regKey.GetValue("OEMCP")));
+                    regKey.Close();
                     using (StreamWriter sw = new StreamWriter(f, System.Text.Encoding.GetEncoding(OEMcode)))
                     {
                         sw.Close();
@@ -761,6 +769,7 @@ namespace MDEServer
                             Microsoft.Win32.RegistryKey regKey;
                             regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                             int OEMcode = int.Parse(((String)regKey.GetValue("OEMCP")));
+                            regKey.Close();
                             using (StreamWriter sw = new StreamWriter(f, System.Text.Encoding.GetEncoding(OEMcode)))
                             {
                                 sw.WriteLine(datum + " " + zeit + " " + info);
@@ -778,6 +787,9 @@ namespace MDEServer
                         ServerTrace.DebugOut("    " + E);
                         Err("  Fehler beim schreiben in Datei: " + LogDatei);
                         Err("    " + E);
+                        // Err has pointed LogDatei at the .err file; the size check below is for
+                        // the .log file.
+                        Startup.LogDatei = directory + "LogFiles\\MDEBServer.log";
                         Fehler = true;
                     }
                     if (CheckOK)
@@ -785,11 +797,14 @@ namespace MDEServer
                         FileInfo logDatei = new FileInfo(LogDatei);
                         long logLaenge = logDatei.Length;
                         // The same rule as in Err applies: above GroesseLogDatei * 1,000,000
-                        // bytes, the file is renamed to yyMMdd.log.
+                        // bytes, the file is appended to yyMMdd.log.
                         if (logLaenge > (GroesseLogDatei * 1000000))
                         {
                             datum = DateTime.Now.ToString("yyMMdd");
-                            File.Move(LogDatei, directory + "LogFiles\\" + datum + ".log");
+                            using (FileStream tag = new FileStream(directory + "LogFiles\\" + datum + ".log", FileMode.Append, FileAccess.Write))
+                            using (FileStream alt = File.OpenRead(LogDatei))
+                                alt.CopyTo(tag);
+                            File.Delete(LogDatei);
                         }
                     }
                 }
@@ -910,6 +925,7 @@ namespace MDEServer
                 Microsoft.Win32.RegistryKey regKey;
                 regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                 int OEMcode = int.Parse(((String)regKey.GetValue("OEMCP")));
+                regKey.Close();
 
                 using (FileStream f = File.OpenWrite(SchreibTest))
                 {

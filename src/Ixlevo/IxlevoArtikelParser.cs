@@ -14,7 +14,7 @@ namespace MDEServer.Ixlevo
 	{
 		/// <summary>
 		/// Input format: the first line is the device id, and every later line is one fixed-width
-		/// article record. An empty file throws below, because DeviceID stays null.
+		/// article record. An empty file is only archived, because it names no device.
 		/// </summary>
 		internal void ProcessArtikelFile(string fullpath)
 		{
@@ -28,6 +28,7 @@ namespace MDEServer.Ixlevo
 				// rather than using the default ANSI encoding.
 				RegistryKey codePageKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
 				int oemCodePage = int.Parse((string)codePageKey.GetValue("OEMCP"));
+				codePageKey.Close();
 				using(StreamReader reader = new StreamReader(fileStream, Encoding.GetEncoding(oemCodePage)))
 				{
 					// first line: device id
@@ -40,34 +41,40 @@ namespace MDEServer.Ixlevo
 						// iterate all lines
 						while (s!=null)
 						{
-							LineParser line = new LineParser(s);
-							Artikel article = new Artikel();
-
-							article.ArtikelNr	= line.GetNext(25);
-							article.ArtikelText	= line.GetNext(30);
-							// Removes character 21. After a removal, i still advances, so a second
-							// character 21 right next to it is skipped and kept.
-							for (int i=0; i<article.ArtikelText.Length; i++)
+							// Blank lines are skipped, and a record whose trailing spaces were cut off is
+							// padded to its 113 characters.
+							if (s.Trim().Length > 0)
 							{
-								char c = article.ArtikelText[i];
-								if (c==21)	// section symbol
+								LineParser line = new LineParser(s.PadRight(113));
+								Artikel article = new Artikel();
+
+								article.ArtikelNr	= line.GetNext(25);
+								article.ArtikelText	= line.GetNext(30);
+								// Removes character 21. After a removal, i steps back, so a second
+								// character 21 right next to it is removed too.
+								for (int i=0; i<article.ArtikelText.Length; i++)
 								{
-									article.ArtikelText = article.ArtikelText.Remove(i, 1);
+									char c = article.ArtikelText[i];
+									if (c==21)	// section symbol
+									{
+										article.ArtikelText = article.ArtikelText.Remove(i, 1);
+										i--;
+									}
 								}
+								article.ArtikelText = article.ArtikelText.Replace("ß", "");
+								// Field widths must match the export layout exactly:
+								// 25+30+5+1+1+8+9+9+9+8+8 = 113 characters per record.
+								article.MengenEinheit		= line.GetNext(5);	//Einheit
+								article.SeriennummerJN		= line.GetNext(1);
+								article.ChargeJN			= line.GetNext(1);
+								article.Lagerort			= line.GetNext(8);	//Lagerort
+								article.EkBetrag			= line.GetNextAsDecimal(9);
+								article.VkPreis1			= line.GetNextAsDecimal(9);
+								article.VkPreis2			= line.GetNextAsDecimal(9);
+								article.LagerAbbuchung		= line.GetNext(8);
+								article.LagerZugang			= line.GetNext(8);
+								lines.Add(article);
 							}
-							article.ArtikelText = article.ArtikelText.Replace("ß", "");
-							// Field widths must match the export layout exactly:
-							// 25+30+5+1+1+8+9+9+9+8+8 = 113 characters per record.
-							article.MengenEinheit		= line.GetNext(5);	//Einheit
-							article.SeriennummerJN		= line.GetNext(1);
-							article.ChargeJN			= line.GetNext(1);
-							article.Lagerort			= line.GetNext(8);	//Lagerort
-							article.EkBetrag			= line.GetNextAsDecimal(9);
-							article.VkPreis1			= line.GetNextAsDecimal(9);
-							article.VkPreis2			= line.GetNextAsDecimal(9);
-							article.LagerAbbuchung		= line.GetNext(8);
-							article.LagerZugang			= line.GetNext(8);
-							lines.Add(article);
 							s=reader.ReadLine();
 						}
 					}
@@ -76,41 +83,46 @@ namespace MDEServer.Ixlevo
 			#endregion
 
 			#region write file
-			XmlSerializer s1 = new XmlSerializer(typeof(ArtStamm));
+			string filename;
+			// An empty file names no device: nothing is written, and the file is only archived.
+			if (t.DeviceID != null)
+			{
+				XmlSerializer s1 = new XmlSerializer(typeof(ArtStamm));
 
-			// file destination: <todevice>\<device>\ART-<name>.xml
-			string deviceDir = Configuration.ToDevice + "\\" + t.DeviceID.Trim();
-			string baseFull = Path.GetFullPath(Configuration.ToDevice + "\\");
-			string deviceFull = Path.GetFullPath(deviceDir + "\\");
-			// Rejects a device id such as "..\x" that would resolve outside the ToDevice folder.
-			if (!deviceFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
-			{
-				throw new IOException("Invalid device id: " + t.DeviceID);
-			}
-			if (!Directory.Exists(deviceDir))
-			{
-                Startup.Log("Creating " + deviceDir);
-				Directory.CreateDirectory(deviceDir);
-			}
+				// file destination: <todevice>\<device>\ART-<name>.xml
+				string deviceDir = Configuration.ToDevice + "\\" + t.DeviceID.Trim();
+				string baseFull = Path.GetFullPath(Configuration.ToDevice + "\\");
+				string deviceFull = Path.GetFullPath(deviceDir + "\\");
+				// Rejects a device id such as "..\x" that would resolve outside the ToDevice folder.
+				if (!deviceFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
+				{
+					throw new IOException("Invalid device id: " + t.DeviceID);
+				}
+				if (!Directory.Exists(deviceDir))
+				{
+	                Startup.Log("Creating " + deviceDir);
+					Directory.CreateDirectory(deviceDir);
+				}
 
-			string guid = System.Guid.NewGuid().ToString();
-			string filename=Path.GetFileNameWithoutExtension(fullpath);
-			// Drops the first four characters of the name, for example "ART_123" becomes "123". A
-			// name shorter than four characters throws.
-			t.ServerFileName = filename.Substring(4);
+				string guid = System.Guid.NewGuid().ToString();
+				filename=Path.GetFileNameWithoutExtension(fullpath);
+				// Drops the first four characters of the name, for example "ART_123" becomes "123". A
+				// name shorter than four characters throws.
+				t.ServerFileName = filename.Substring(4);
 
-			t.Saetze = (Artikel[])lines.ToArray(typeof(Artikel));
-			string deviceFile = deviceDir + "\\ART-" + t.ServerFileName + ".xml";
-			// OpenWrite does not truncate, so the old file is deleted first. Otherwise a shorter
-			// XML would leave stale bytes at the end.
-			if (File.Exists(deviceFile)) 
-			{
-				File.Delete(deviceFile);
-			}
-			using(FileStream f = File.OpenWrite(deviceFile))
-			{
-                Startup.Log("Writing " + deviceFile);
-				s1.Serialize(f, t);
+				t.Saetze = (Artikel[])lines.ToArray(typeof(Artikel));
+				string deviceFile = deviceDir + "\\ART-" + t.ServerFileName + ".xml";
+				// OpenWrite does not truncate, so the old file is deleted first. Otherwise a shorter
+				// XML would leave stale bytes at the end.
+				if (File.Exists(deviceFile)) 
+				{
+					File.Delete(deviceFile);
+				}
+				using(FileStream f = File.OpenWrite(deviceFile))
+				{
+	                Startup.Log("Writing " + deviceFile);
+					s1.Serialize(f, t);
+				}
 			}
 			filename = Path.GetFileName(fullpath);
 			if (File.Exists(Configuration.IncomingProcessed + "\\" + filename)) File.Delete (Configuration.IncomingProcessed + "\\" + filename);

@@ -29,6 +29,7 @@ namespace MDEServer.Ixlevo
 			{
 				RegistryKey key = Registry.LocalMachine.OpenSubKey( @"SYSTEM\CurrentControlSet\Control\Nls\CodePage");
 				int oemCodePage = int.Parse( (string) key.GetValue("OEMCP"));
+				key.Close();
 				using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(oemCodePage)))
 				{
 					string line = reader.ReadLine();
@@ -128,7 +129,9 @@ namespace MDEServer.Ixlevo
 			// Is there anything in the line?
 			if (line.Length > 20)
 			{
-				LineParser lp = new LineParser(line);
+				// A line whose trailing spaces were cut off is padded to the 198 characters that end
+				// with Frei2.
+				LineParser lp = new LineParser(line.PadRight(198));
 				DocumentParseLine doc = new DocumentParseLine();
 				doc.Artikelnummer = lp.GetNext(25);
 				doc.Beleggruppe = lp.GetNext(2);
@@ -143,13 +146,14 @@ namespace MDEServer.Ixlevo
 				while (index < doc.Artikeltext.Length)
 				{
 					char currentChar = doc.Artikeltext[index];
-					// The index still advances after a removal, so in two adjacent control
-					// characters the second one survives.
+					// The index only advances past characters that stay, so in two adjacent
+					// control characters the second one is removed as well.
 					if (currentChar == '\u0015')
 					{
 						doc.Artikeltext = doc.Artikeltext.Remove(index,1);
 					}
-					index++;
+					else
+						index++;
 				}
 				doc.Artikeltext = doc.Artikeltext.Replace(@"ß","");
 				doc.Lagerort = lp.GetNext(8);

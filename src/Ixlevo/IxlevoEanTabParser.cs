@@ -27,6 +27,7 @@ namespace MDEServer.Ixlevo
 			{
 				RegistryKey key = Registry.LocalMachine.OpenSubKey( @"SYSTEM\CurrentControlSet\Control\Nls\CodePage");
 				int oemCodePage = int.Parse( (string) key.GetValue("OEMCP"));
+				key.Close();
 				using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(oemCodePage)))
 				{
 
@@ -41,10 +42,11 @@ namespace MDEServer.Ixlevo
 							// Is there anything in the line?
 							if (line.Trim().Length > 50)
 							{
-								LineParser lp = new LineParser(line);
+								LineParser lp = new LineParser(line.PadRight(123));
 								EanCode ec = new EanCode();
 								// Record layout: 25 code, 25 article, four 8-wide decimals, then
-								// 25 serial, 123 characters in all.
+								// 25 serial, 123 characters in all. A line whose trailing spaces
+								// were cut off is padded to that length above.
 								ec.Code = lp.GetNext(25);
 								ec.ArtikelNr = lp.GetNext(25);
 								// Decimals parse with the current culture, and a blank field
@@ -65,39 +67,44 @@ namespace MDEServer.Ixlevo
 				}
 			}
 
-			XmlSerializer s = new XmlSerializer(typeof(EANCodes));
-			// serialize it to the server location
-			string deviceFolder = Configuration.ToDevice + @"\" + ecs.DeviceID.Trim();
-			EnsureInside(Configuration.ToDevice, deviceFolder);
-
-			if (!Directory.Exists(deviceFolder))
+			string filename;
+			// An empty file names no device: nothing is written, and the file is only archived.
+			if (ecs.DeviceID != null)
 			{
-				Startup.Log("Creating " + deviceFolder);
-				Directory.CreateDirectory(deviceFolder);
-			}
-
-			// create a new guid for the file
-			string gfn = System.Guid.NewGuid().ToString();
-			// set the name in the structure, so we can come back and find it.
-			string filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
-			// the format is EAN_MODE_VERSION
-			// Use this to find myself later.
-			ecs.ServerFileName = filename.Substring(7);
-			ecs.Codes = (EanCode[]) eanCodes.ToArray(typeof(EanCode));
-
-			// Unlike the GUID, this name is stable, so re-importing the same file overwrites the
-			// earlier XML.
-			string newFile = deviceFolder + @"\" + @"EANCODES-" + ecs.ServerFileName + @".xml";
-
-			if (File.Exists(newFile))
-			{
-				File.Delete(newFile);
-			}
-			using (FileStream stream = File.OpenWrite(newFile))
-			{
-				Startup.Log("Writing " + newFile);
+				XmlSerializer s = new XmlSerializer(typeof(EANCodes));
 				// serialize it to the server location
-				s.Serialize(stream, ecs);
+				string deviceFolder = Configuration.ToDevice + @"\" + ecs.DeviceID.Trim();
+				EnsureInside(Configuration.ToDevice, deviceFolder);
+
+				if (!Directory.Exists(deviceFolder))
+				{
+					Startup.Log("Creating " + deviceFolder);
+					Directory.CreateDirectory(deviceFolder);
+				}
+
+				// create a new guid for the file
+				string gfn = System.Guid.NewGuid().ToString();
+				// set the name in the structure, so we can come back and find it.
+				filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
+				// the format is EAN_MODE_VERSION
+				// Use this to find myself later.
+				ecs.ServerFileName = filename.Substring(7);
+				ecs.Codes = (EanCode[]) eanCodes.ToArray(typeof(EanCode));
+
+				// Unlike the GUID, this name is stable, so re-importing the same file overwrites the
+				// earlier XML.
+				string newFile = deviceFolder + @"\" + @"EANCODES-" + ecs.ServerFileName + @".xml";
+
+				if (File.Exists(newFile))
+				{
+					File.Delete(newFile);
+				}
+				using (FileStream stream = File.OpenWrite(newFile))
+				{
+					Startup.Log("Writing " + newFile);
+					// serialize it to the server location
+					s.Serialize(stream, ecs);
+				}
 			}
 			filename = Path.GetFileName(fullpath);
 			if (File.Exists(Configuration.IncomingProcessed + @"\" + filename))

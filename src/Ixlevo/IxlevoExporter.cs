@@ -37,12 +37,12 @@ namespace MDEServer.Ixlevo
             // parse calls are not caught here.
             string fullpath = _fullpath;
             // With OutcomingMitDtaDateiId "J", the id goes before the extension. The path is split
-            // at dots, and the first part, the id, a dot and the second part form the name:
+            // at its last dot, so a dot in a folder name stays where it is:
             // "bel.dta" with id "17" becomes "bel17.dta".
             if (Configuration.OutcomingMitDtaDateiId == "J")
             {
-                string[] sFilenameParts = _fullpath.Split('.');
-                fullpath = sFilenameParts[0] + dtaDateiId + "." + sFilenameParts[1];
+                int punkt = _fullpath.LastIndexOf('.');
+                fullpath = _fullpath.Substring(0, punkt) + dtaDateiId + _fullpath.Substring(punkt);
             }
 
             Startup.Log("[Büroware] Übertrage " + doc.Belegart + doc.BelegNr + " zu Büroware");
@@ -157,6 +157,7 @@ namespace MDEServer.Ixlevo
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                 System.Text.Encoding oem = System.Text.Encoding.GetEncoding(int.Parse((string)key.GetValue("OEMCP")));
+                key.Close();
                 StreamReader sr = new StreamReader(fullpath + ".tmpPal", oem);
                 StreamWriter swPal = new StreamWriter(fullpath + ".tmp", true, oem);
                 swPal.Write(sr.ReadToEnd());
@@ -232,7 +233,7 @@ namespace MDEServer.Ixlevo
                 }                
 
                 // den import bwdispogeändert starten um den import anzustossen
-                if (sBwBediener != null && sQuellDateien != null && sZielDatei != null)
+                if (sBwBediener != String.Empty && sQuellDateien != String.Empty && sZielDatei != String.Empty)
                 {
                     // collection fuer dateinamen und zeilen
                     ArrayList alZeilen = new ArrayList();
@@ -326,10 +327,10 @@ namespace MDEServer.Ixlevo
             }
             if (Startup.LizenzOK)
             {
+                ImportExport.impAutoBelegDta = Configuration.OutcomingImpAutoBelegDta;
+
                 if (ImportExport.impAutoBelegDta != "J" && Startup.BoxBwImportAuto)
                     ImportExport.impAutoBelegDta = "J";
-
-                ImportExport.impAutoBelegDta = Configuration.OutcomingImpAutoBelegDta;
 
                 // "J" passes the files to the import programs. Any other value copies the DTA file
                 // to a "New" subfolder instead and leaves the tab file where it is.
@@ -348,12 +349,18 @@ namespace MDEServer.Ixlevo
                             // with its full path.
                             string curdir = Directory.GetCurrentDirectory();
                             Directory.SetCurrentDirectory(Configuration.Outcoming);
-                            string pEXEFile = Configuration.Outcoming + "\\bw000632.exe";
-                            string pCmdLine = "IMPAUTO " + fi.FullName;
-                            Startup.Log("Starte " + pEXEFile + " " + pCmdLine);
-                            Startup.StarteProgramm(pEXEFile, pCmdLine, true);
-                            Startup.Log("Beende " + pEXEFile + " " + pCmdLine);                        
-                            Directory.SetCurrentDirectory(curdir);
+                            try
+                            {
+                                string pEXEFile = Configuration.Outcoming + "\\bw000632.exe";
+                                string pCmdLine = "IMPAUTO " + fi.FullName;
+                                Startup.Log("Starte " + pEXEFile + " " + pCmdLine);
+                                Startup.StarteProgramm(pEXEFile, pCmdLine, true);
+                                Startup.Log("Beende " + pEXEFile + " " + pCmdLine);                        
+                            }
+                            finally
+                            {
+                                Directory.SetCurrentDirectory(curdir);
+                            }
                         }
                         File.Delete(fullpath);
                     }
@@ -370,15 +377,21 @@ namespace MDEServer.Ixlevo
                             {
                                 string curdir = Directory.GetCurrentDirectory();
                                 Directory.SetCurrentDirectory(Configuration.Outcoming);
-                                string pEXEFile = Configuration.Outcoming + "\\bwwin32.exe";
-                                string pCmdLine = "/NoLogo /NoStartLogo " + Startup.BwBediener + " " + Startup.BwKennwort + " 01 17" + Startup.BwProgNr + " 99";
-                                // Same command line with the password replaced by asterisks; only
-                                // this form goes to the log.
-                                string pCmdLineLog = "/NoLogo /NoStartLogo " + Startup.BwBediener + " **** 01 17" + Startup.BwProgNr + " 99";
-                                Startup.Log("Starte " + pEXEFile + " " + pCmdLineLog);
-                                Startup.StarteProgramm(pEXEFile, pCmdLine, true);
-                                Startup.Log("Beende " + pEXEFile + " " + pCmdLineLog);                        
-                                Directory.SetCurrentDirectory(curdir);
+                                try
+                                {
+                                    string pEXEFile = Configuration.Outcoming + "\\bwwin32.exe";
+                                    string pCmdLine = "/NoLogo /NoStartLogo " + Startup.BwBediener + " " + Startup.BwKennwort + " 01 17" + Startup.BwProgNr + " 99";
+                                    // Same command line with the password replaced by asterisks; only
+                                    // this form goes to the log.
+                                    string pCmdLineLog = "/NoLogo /NoStartLogo " + Startup.BwBediener + " **** 01 17" + Startup.BwProgNr + " 99";
+                                    Startup.Log("Starte " + pEXEFile + " " + pCmdLineLog);
+                                    Startup.StarteProgramm(pEXEFile, pCmdLine, true);
+                                    Startup.Log("Beende " + pEXEFile + " " + pCmdLineLog);                        
+                                }
+                                finally
+                                {
+                                    Directory.SetCurrentDirectory(curdir);
+                                }
                             }
                         }
                         File.Delete(fullpathTab);
@@ -1721,6 +1734,7 @@ namespace MDEServer.Ixlevo
             // OEMCP.
             RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
             int codePage = int.Parse((string)key.GetValue("OEMCP"));
+            key.Close();
 
             if (Startup.BoxWeLiBelErstellen)
             {
@@ -1913,6 +1927,7 @@ namespace MDEServer.Ixlevo
             {    
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                 int codePage = int.Parse((string)key.GetValue("OEMCP"));
+                key.Close();
                 using (StreamWriter dta = new StreamWriter(streamInput, System.Text.Encoding.GetEncoding(codePage)))
                 {
                     // The proposal becomes an order ("b") for the rest of the run, including
@@ -2092,6 +2107,7 @@ namespace MDEServer.Ixlevo
 
             RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
             int codePage = int.Parse((string)key.GetValue("OEMCP"));
+            key.Close();
             string dtaName = "";
             if (Startup.BoxWaLiBelErstellen)
             {

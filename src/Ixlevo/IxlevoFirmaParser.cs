@@ -32,6 +32,7 @@ namespace MDEServer.Ixlevo
 				// umlauts in the file decode as the business software wrote them.
 				RegistryKey key = Registry.LocalMachine.OpenSubKey( @"SYSTEM\CurrentControlSet\Control\Nls\CodePage");
 				int oemCodePage = int.Parse( (string) key.GetValue("OEMCP"));
+				key.Close();
 				using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(oemCodePage)))
 				{
 
@@ -108,40 +109,44 @@ namespace MDEServer.Ixlevo
 			}
 
 
-			XmlSerializer s = new XmlSerializer(typeof(DeviceConfiguration));
-			// Trim matters because the device ID is the whole first line, including any padding
-			// spaces.
-			string deviceFolder = Configuration.ToDevice + @"\" + config.DeviceID.Trim();
-			// The device ID comes from the file, so a value like ".." must not lead the folder
-			// outside ToDevice.
-			EnsureInside(Configuration.ToDevice, deviceFolder);
-
-			if (!Directory.Exists(deviceFolder))
+			// An empty file names no device: nothing is written, and the file is only archived.
+			if (config.DeviceID != null)
 			{
-				Startup.Log("Creating " + deviceFolder);
-				Directory.CreateDirectory(deviceFolder);
-			}
+				XmlSerializer s = new XmlSerializer(typeof(DeviceConfiguration));
+				// Trim matters because the device ID is the whole first line, including any padding
+				// spaces.
+				string deviceFolder = Configuration.ToDevice + @"\" + config.DeviceID.Trim();
+				// The device ID comes from the file, so a value like ".." must not lead the folder
+				// outside ToDevice.
+				EnsureInside(Configuration.ToDevice, deviceFolder);
 
-			// create a new guid for the file
-			string gfn = System.Guid.NewGuid().ToString();
+				if (!Directory.Exists(deviceFolder))
+				{
+					Startup.Log("Creating " + deviceFolder);
+					Directory.CreateDirectory(deviceFolder);
+				}
 
-			// set the name in the structure, so we can come back and find it.
-			config.ServerFileName = gfn;
-			// A fresh GUID names every output, so repeated imports for one device add files rather
-			// than replace them.
-			config.Entries = (DeviceConfigurationEntry[])otherValues.ToArray(typeof(DeviceConfigurationEntry));
+				// create a new guid for the file
+				string gfn = System.Guid.NewGuid().ToString();
 
-			string newFile = deviceFolder + @"\Configuration-" + gfn + ".xml";
+				// set the name in the structure, so we can come back and find it.
+				config.ServerFileName = gfn;
+				// A fresh GUID names every output, so repeated imports for one device add files rather
+				// than replace them.
+				config.Entries = (DeviceConfigurationEntry[])otherValues.ToArray(typeof(DeviceConfigurationEntry));
 
-			if (File.Exists(newFile))
-			{
-				File.Delete(newFile);
-			}
-			using (FileStream stream = File.OpenWrite(newFile))
-			{
-				Startup.Log("Writing " + newFile);
-				// serialize it to the server location
-				s.Serialize(stream, config);
+				string newFile = deviceFolder + @"\Configuration-" + gfn + ".xml";
+
+				if (File.Exists(newFile))
+				{
+					File.Delete(newFile);
+				}
+				using (FileStream stream = File.OpenWrite(newFile))
+				{
+					Startup.Log("Writing " + newFile);
+					// serialize it to the server location
+					s.Serialize(stream, config);
+				}
 			}
 
 

@@ -26,186 +26,199 @@ namespace MDEServer.Ixlevo
 			{
 				foreach(string fullpath in files)
 				{
-					bool istMeineDatei = false;
-
-					string filename = Path.GetFileName(fullpath);
-					Startup.Log("Starting " + filename); 
-
-					if (filename.ToUpper().StartsWith("BELPOS") && filename.ToUpper().EndsWith("TXT"))
+					// A file that fails is logged and flagged, and the files after it are still
+					// handled; it stays in the folder and is tried again on the next pass.
+					try
 					{
-						//Beleg
-						IxlevoDocumentFileParser p = new IxlevoDocumentFileParser();
-						p.ProcessDocumentFile(fullpath);
-						istMeineDatei = true;
-					}
+						bool istMeineDatei = false;
 
-					if (filename.ToUpper().StartsWith("EANTAB"))
-					{
-						//BarcodeDef
-						IxlevoEanTabParser p = new IxlevoEanTabParser();
-						p.ProcessEANCodeFile(fullpath);
-						istMeineDatei = true;
-					}
+						string filename = Path.GetFileName(fullpath);
+						Startup.Log("Starting " + filename); 
 
-					if (filename.ToUpper().StartsWith("LAGERTAB"))
-					{
-						//Lagerort
-						IxlevoLagerTabParser p = new IxlevoLagerTabParser();
-						p.ProcessLagerTabFile(fullpath);
-						istMeineDatei = true;
-					}
-
-					if (filename.ToUpper().StartsWith("FIRMA"))
-					{
-						//Kunden (Firmen)
-						IxlevoFirmaParser p = new IxlevoFirmaParser();
-						p.ProcessFirmaFile(fullpath);
-						istMeineDatei = true;
-					}
-
-					if (filename.ToUpper().StartsWith("ART") && filename.ToUpper().EndsWith("TXT"))
-					{
-						//Artikel
-						IxlevoArtikelParser p = new IxlevoArtikelParser();
-						p.ProcessArtikelFile(fullpath);
-						istMeineDatei = true;
-					}
-					// Only the suffix is checked, so "X.SBS" and "XSBS" both match. Basispfad
-					// drops the last four characters, for example "AUF01.SBS" gives "AUF01", which
-					// names the .HUL and .ERR result files.
-					if (filename.ToUpper().EndsWith("SBS"))
-					{
-						//SBS
-						string Basispfad = filename.Substring(0, filename.Length-4);
-						string strpfadKomIn = Directory.GetCurrentDirectory();
-						string rueckmeldePfad = Configuration.Incoming + @"\Rueckmeldung";
-						string fehlerPfad = Configuration.Incoming + @"\Fehler";
-						if (!Directory.Exists(rueckmeldePfad)) Directory.CreateDirectory(rueckmeldePfad);
-						if (!Directory.Exists(fehlerPfad)) Directory.CreateDirectory(fehlerPfad);
-						if (Startup.lizenzAutoOK)
+						if (filename.ToUpper().StartsWith("BELPOS") && filename.ToUpper().EndsWith("TXT"))
 						{
-							// The billing tools read a fixed ABR.DAT in this folder. The old copy
-							// is deleted first because File.Copy fails if the target exists.
-							File.Delete(directory + "\\ABR.DAT");
-							File.Copy(fullpath, directory + "\\ABR.DAT");
-							string programm;
-							//Libref_VWS
-							programm = strpfadKomIn + @"\DruckerInit.exe";
-							Startup.Log("Starte " + programm);
-							// Runs in order and waits for each to finish, so Abrechng.exe only
-							// starts after DruckerInit.exe has exited.
-							StarteProgramm(programm, null, true);
-							Startup.Log("Beende " + programm);
-							//Bwsp_06Rechng
-							programm = strpfadKomIn + @"\Abrechng.exe";
-							Startup.Log("Starte " + programm);
-							StarteProgramm(programm, null, true);
-							Startup.Log("Beende " + programm);
-							//temp-Datei löschen
-							File.Delete(directory + "\\ABR.DAT");
-							//neuen Vorgang in Processed legen
-							File.Delete(Configuration.IncomingProcessed + "\\" + filename);
-							File.Move(fullpath, Configuration.IncomingProcessed + "\\" + filename);
-							//wenn rückmeldung existiert, in Rückmeldefolder legen
-							if (File.Exists(directory + "\\" + Basispfad + ".HUL"))
-							{
-								if (File.Exists(rueckmeldePfad + "\\" + Basispfad + ".HUL"))
-								{
-									File.Delete(rueckmeldePfad + "\\" + Basispfad + ".HUL");
-								}
-								File.Move(directory + "\\" + Basispfad + ".HUL", rueckmeldePfad + "\\" + Basispfad + ".HUL");
-							}
-							//wenn fehlermeldung existiert, in Fehlerfolder legen
-							if (File.Exists(directory + "\\" + Basispfad + ".ERR"))
-							{
-								if (File.Exists(fehlerPfad + "\\" + Basispfad + ".ERR"))
-								{
-									File.Delete(fehlerPfad + "\\" + Basispfad + ".ERR");
-								}
-								File.Move(directory + "\\" + Basispfad + ".ERR", fehlerPfad + "\\" + Basispfad + ".ERR");
-							}
+							//Beleg
+							IxlevoDocumentFileParser p = new IxlevoDocumentFileParser();
+							p.ProcessDocumentFile(fullpath);
+							istMeineDatei = true;
 						}
-						else
+
+						if (filename.ToUpper().StartsWith("EANTAB"))
 						{
-							// Without the automatic-processing licence the file is still moved to
-							// processed, so it is not picked up again on the next pass.
-							File.Delete(Configuration.IncomingProcessed + "\\" + filename);
-							File.Move(fullpath, Configuration.IncomingProcessed + "\\" + filename);
-							Startup.Log("Die Lizenz für die Automatische Verarbeitung ist ungültig!");
+							//BarcodeDef
+							IxlevoEanTabParser p = new IxlevoEanTabParser();
+							p.ProcessEANCodeFile(fullpath);
+							istMeineDatei = true;
 						}
+
+						if (filename.ToUpper().StartsWith("LAGERTAB"))
+						{
+							//Lagerort
+							IxlevoLagerTabParser p = new IxlevoLagerTabParser();
+							p.ProcessLagerTabFile(fullpath);
+							istMeineDatei = true;
+						}
+
+						if (filename.ToUpper().StartsWith("FIRMA"))
+						{
+							//Kunden (Firmen)
+							IxlevoFirmaParser p = new IxlevoFirmaParser();
+							p.ProcessFirmaFile(fullpath);
+							istMeineDatei = true;
+						}
+
+						if (filename.ToUpper().StartsWith("ART") && filename.ToUpper().EndsWith("TXT"))
+						{
+							//Artikel
+							IxlevoArtikelParser p = new IxlevoArtikelParser();
+							p.ProcessArtikelFile(fullpath);
+							istMeineDatei = true;
+						}
+						// Only the suffix is checked, so "X.SBS" and "XSBS" both match. Basispfad
+						// drops the last four characters, for example "AUF01.SBS" gives "AUF01", which
+						// names the .HUL and .ERR result files.
+						if (filename.ToUpper().EndsWith("SBS"))
+						{
+							//SBS
+							string Basispfad = filename.Substring(0, filename.Length-4);
+							string strpfadKomIn = Directory.GetCurrentDirectory();
+							string rueckmeldePfad = Configuration.Incoming + @"\Rueckmeldung";
+							string fehlerPfad = Configuration.Incoming + @"\Fehler";
+							if (!Directory.Exists(rueckmeldePfad)) Directory.CreateDirectory(rueckmeldePfad);
+							if (!Directory.Exists(fehlerPfad)) Directory.CreateDirectory(fehlerPfad);
+							if (Startup.lizenzAutoOK)
+							{
+								// The billing tools read a fixed ABR.DAT in this folder. The old copy
+								// is deleted first because File.Copy fails if the target exists.
+								File.Delete(directory + "\\ABR.DAT");
+								File.Copy(fullpath, directory + "\\ABR.DAT");
+								string programm;
+								//Libref_VWS
+								programm = strpfadKomIn + @"\DruckerInit.exe";
+								Startup.Log("Starte " + programm);
+								// Runs in order and waits for each to finish, so Abrechng.exe only
+								// starts after DruckerInit.exe has exited.
+								StarteProgramm(programm, null, true);
+								Startup.Log("Beende " + programm);
+								//Bwsp_06Rechng
+								programm = strpfadKomIn + @"\Abrechng.exe";
+								Startup.Log("Starte " + programm);
+								StarteProgramm(programm, null, true);
+								Startup.Log("Beende " + programm);
+								//temp-Datei löschen
+								File.Delete(directory + "\\ABR.DAT");
+								//neuen Vorgang in Processed legen
+								File.Delete(Configuration.IncomingProcessed + "\\" + filename);
+								File.Move(fullpath, Configuration.IncomingProcessed + "\\" + filename);
+								//wenn rückmeldung existiert, in Rückmeldefolder legen
+								if (File.Exists(directory + "\\" + Basispfad + ".HUL"))
+								{
+									if (File.Exists(rueckmeldePfad + "\\" + Basispfad + ".HUL"))
+									{
+										File.Delete(rueckmeldePfad + "\\" + Basispfad + ".HUL");
+									}
+									File.Move(directory + "\\" + Basispfad + ".HUL", rueckmeldePfad + "\\" + Basispfad + ".HUL");
+								}
+								//wenn fehlermeldung existiert, in Fehlerfolder legen
+								if (File.Exists(directory + "\\" + Basispfad + ".ERR"))
+								{
+									if (File.Exists(fehlerPfad + "\\" + Basispfad + ".ERR"))
+									{
+										File.Delete(fehlerPfad + "\\" + Basispfad + ".ERR");
+									}
+									File.Move(directory + "\\" + Basispfad + ".ERR", fehlerPfad + "\\" + Basispfad + ".ERR");
+								}
+							}
+							else
+							{
+								// Without the automatic-processing licence the file is still moved to
+								// processed, so it is not picked up again on the next pass.
+								File.Delete(Configuration.IncomingProcessed + "\\" + filename);
+								File.Move(fullpath, Configuration.IncomingProcessed + "\\" + filename);
+								Startup.Log("Die Lizenz für die Automatische Verarbeitung ist ungültig!");
+							}
 						
-						istMeineDatei = true;
-					}
-
-					if (filename.ToUpper() == "SBSSCAN.INF")
-					{
-						//Scanabgleich in Abrechng verarbeiten
-						string strpfadKomIn = Directory.GetCurrentDirectory();
-						string programm = strpfadKomIn + @"\SbsScan.exe";
-						// SbsScan.exe is started from the working directory, so the file is moved
-						// there before the start.
-						if (File.Exists(strpfadKomIn + "\\" + filename)) {File.Delete(strpfadKomIn + "\\" + filename);}
-						File.Move(fullpath, strpfadKomIn + "\\" + filename);
-						try
-						{
-							// Asks any running SbsScan instance to close its main window. It does
-							// not wait for that instance to exit, and any failure is ignored.
-							BeendeProgramm("SbsScan");
+							istMeineDatei = true;
 						}
-						catch 
-						{
-						}
-						Startup.Log("Starte " + programm);
-						// Does not wait, so the loop goes on while SbsScan runs.
-						StarteProgramm(programm, null, false);
-						istMeineDatei = true;
-					}
-	
-					//Dateiname:   zeiten#*.txt ---> suche nach zeiten# dann nach txt
-					string[] outDateinamensLogik = Configuration.OutcomingDateiname.Split(".".ToCharArray()); //Dateiname auftrennen in einzelnteile zum überprüfen von suchkriterium
-					string outDatNameVon = outDateinamensLogik[0].ToUpper();
-					string outDatEndungVon = outDateinamensLogik[1].ToUpper();
 
-					if (filename.ToUpper().StartsWith(outDatNameVon) && filename.ToUpper().EndsWith(outDatEndungVon))
-					{
-						string strpfadKomIn = Directory.GetCurrentDirectory();
-
-						string strpfadKomMain = Configuration.Outcoming + "\\" + filename; 
-						if (File.Exists(strpfadKomMain)) File.Delete(strpfadKomMain);
-						File.Move(fullpath, strpfadKomMain); //file in Ixlevo-Ordner ablegen
-						if (File.Exists(strpfadKomMain))
+						if (filename.ToUpper() == "SBSSCAN.INF")
 						{
-							FileInfo komProbe = new FileInfo(strpfadKomMain);
-							// A file of 0 or 1 bytes skips the import but is still deleted below.
-							if (komProbe.Length > 1) //wenn Dateigrösse grösser als 1 Byte
+							//Scanabgleich in Abrechng verarbeiten
+							string strpfadKomIn = Directory.GetCurrentDirectory();
+							string programm = strpfadKomIn + @"\SbsScan.exe";
+							// SbsScan.exe is started from the working directory, so the file is moved
+							// there before the start.
+							if (File.Exists(strpfadKomIn + "\\" + filename)) {File.Delete(strpfadKomIn + "\\" + filename);}
+							File.Move(fullpath, strpfadKomIn + "\\" + filename);
+							try
 							{
-								// bw000632.exe is given only the bare file name, so the working
-								// directory must be the Outcoming folder while it runs.
-								Directory.SetCurrentDirectory(Configuration.Outcoming); //arbeitspfad auf Ixlevo Ordner setzten
-
-								string programm = Configuration.Outcoming + "\\bw000632.exe";
-								string parameter = "IMPAUTO " + filename;
-								Startup.StarteProgramm(programm, parameter, true); //konvertierung ausführen mit IMPAUTO.....
-								Startup.Log("Beende " + programm + " " + parameter); 
-
-								// Other handlers build paths from the working directory, so it has
-								// to be restored. If the import throws, this line is skipped and
-								// the directory stays changed.
-								Directory.SetCurrentDirectory(strpfadKomIn); //arbeitspfad wieder auf ORIGINAL pfad zurücksetzen!!!!!
+								// Asks any running SbsScan instance to close its main window. It does
+								// not wait for that instance to exit, and any failure is ignored.
+								BeendeProgramm("SbsScan");
 							}
-							File.Delete(strpfadKomMain);
+							catch 
+							{
+							}
+							Startup.Log("Starte " + programm);
+							// Does not wait, so the loop goes on while SbsScan runs.
+							StarteProgramm(programm, null, false);
+							istMeineDatei = true;
 						}
+	
+						//Dateiname:   zeiten#*.txt ---> suche nach zeiten# dann nach txt
+						string[] outDateinamensLogik = Configuration.OutcomingDateiname.Split(".".ToCharArray()); //Dateiname auftrennen in einzelnteile zum überprüfen von suchkriterium
+						string outDatNameVon = outDateinamensLogik[0].ToUpper();
+						string outDatEndungVon = outDateinamensLogik[1].ToUpper();
 
-						istMeineDatei = true;
+						if (filename.ToUpper().StartsWith(outDatNameVon) && filename.ToUpper().EndsWith(outDatEndungVon))
+						{
+							string strpfadKomIn = Directory.GetCurrentDirectory();
+
+							string strpfadKomMain = Configuration.Outcoming + "\\" + filename; 
+							if (File.Exists(strpfadKomMain)) File.Delete(strpfadKomMain);
+							File.Move(fullpath, strpfadKomMain); //file in Ixlevo-Ordner ablegen
+							if (File.Exists(strpfadKomMain))
+							{
+								FileInfo komProbe = new FileInfo(strpfadKomMain);
+								// A file of 0 or 1 bytes skips the import but is still deleted below.
+								if (komProbe.Length > 1) //wenn Dateigrösse grösser als 1 Byte
+								{
+									// bw000632.exe is given only the bare file name, so the working
+									// directory must be the Outcoming folder while it runs.
+									Directory.SetCurrentDirectory(Configuration.Outcoming); //arbeitspfad auf Ixlevo Ordner setzten
+									try
+									{
+										string programm = Configuration.Outcoming + "\\bw000632.exe";
+										string parameter = "IMPAUTO " + filename;
+										Startup.StarteProgramm(programm, parameter, true); //konvertierung ausführen mit IMPAUTO.....
+										Startup.Log("Beende " + programm + " " + parameter); 
+									}
+									finally
+									{
+										// Other handlers build paths from the working directory, so it
+										// is restored, also when the import throws.
+										Directory.SetCurrentDirectory(strpfadKomIn); //arbeitspfad wieder auf ORIGINAL pfad zurücksetzen!!!!!
+									}
+								}
+								File.Delete(strpfadKomMain);
+							}
+
+							istMeineDatei = true;
+						}
+						// Files that match no rule are deleted, not kept.
+						if (!istMeineDatei)
+						{
+							Startup.Log("Falsche Dateispezifikation !!!");
+							File.Delete(fullpath);
+							Startup.Log("Datei gelöscht: " + fullpath);
+						}
+						Startup.Log("Done. " + filename); 
 					}
-					// Files that match no rule are deleted, not kept.
-					if (!istMeineDatei)
+					catch (Exception except)
 					{
-						Startup.Log("Falsche Dateispezifikation !!!");
-						File.Delete(fullpath);
-						Startup.Log("Datei gelöscht: " + fullpath);
+						Startup.Log("Fehler <ProcessFiles> " + fullpath + ": " + except.ToString());
+						Startup.Fehler = true;
 					}
-					Startup.Log("Done. " + filename); 
 				}
 			}
 			// "J" ends the application after one pass, even when the folder was empty.
@@ -232,12 +245,18 @@ namespace MDEServer.Ixlevo
 				{
 					string strpfadKomIn = Directory.GetCurrentDirectory();
 					Directory.SetCurrentDirectory(ImportExport.ordnerIxleVo); //arbeitspfad auf Ixlevo Ordner setzten
-					programm = ImportExport.ordnerIxleVo + "\\bw000632.exe";
-					string parameter = "IMPAUTO PALM.DTA";
-					Startup.Log("Starte " + programm + " " + parameter);
-					StarteProgramm(programm,  parameter, true); //konvertierung ausführen mit IMPAUTO.....
-					Startup.Log("Beende " + programm + " " + parameter);
-					Directory.SetCurrentDirectory(strpfadKomIn); //arbeitspfad wieder auf ORIGINAL pfad zurücksetzen!!!!!
+					try
+					{
+						programm = ImportExport.ordnerIxleVo + "\\bw000632.exe";
+						string parameter = "IMPAUTO PALM.DTA";
+						Startup.Log("Starte " + programm + " " + parameter);
+						StarteProgramm(programm,  parameter, true); //konvertierung ausführen mit IMPAUTO.....
+						Startup.Log("Beende " + programm + " " + parameter);
+					}
+					finally
+					{
+						Directory.SetCurrentDirectory(strpfadKomIn); //arbeitspfad wieder auf ORIGINAL pfad zurücksetzen!!!!!
+					}
 				}
 			}
 
@@ -279,6 +298,7 @@ namespace MDEServer.Ixlevo
 				}
 				Console.WriteLine("..");
 			}
+			meinProzess.Close();
 		}
 
 		/// <summary>

@@ -26,6 +26,7 @@ namespace MDEServer.Ixlevo
 			{
 				RegistryKey key = Registry.LocalMachine.OpenSubKey( @"SYSTEM\CurrentControlSet\Control\Nls\CodePage");
 				int oemCodePage = int.Parse( (string) key.GetValue("OEMCP"));
+				key.Close();
 				using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(oemCodePage)))
 				{
 					string line = reader.ReadLine();
@@ -36,17 +37,20 @@ namespace MDEServer.Ixlevo
 						line = reader.ReadLine();
 						while (line != null)
 						{
-							// There is no length check here, so any line shorter than 83
-							// characters, blank ones included, throws.
-							LineParser lp = new LineParser(line);
-							Lager ec = new Lager();
-							// Layout: 8 ID, 10 short name, 5 code, 60 description.
-							ec.LagerID = lp.GetNext(8);
-							ec.KurzName = lp.GetNext(10);
-							ec.Kuerzel = lp.GetNext(5);
-							ec.Bezeichnung = lp.GetNext(60);
-							
-							eanCodes.Add(ec);
+							// Blank lines are skipped, and a line whose trailing spaces were cut
+							// off is padded to its 83 characters.
+							if (line.Trim().Length > 0)
+							{
+								LineParser lp = new LineParser(line.PadRight(83));
+								Lager ec = new Lager();
+								// Layout: 8 ID, 10 short name, 5 code, 60 description.
+								ec.LagerID = lp.GetNext(8);
+								ec.KurzName = lp.GetNext(10);
+								ec.Kuerzel = lp.GetNext(5);
+								ec.Bezeichnung = lp.GetNext(60);
+								
+								eanCodes.Add(ec);
+							}
 
 							// read the next line
 							line = reader.ReadLine();
@@ -56,37 +60,42 @@ namespace MDEServer.Ixlevo
 				}
 			}
 
-			XmlSerializer s = new XmlSerializer(typeof(LagerStamm));
-			// serialize it to the server location
-			string deviceFolder = Configuration.ToDevice + @"\" + ecs.DeviceID.Trim();
-			EnsureInside(Configuration.ToDevice, deviceFolder);
-
-			if (!Directory.Exists(deviceFolder))
+			string filename;
+			// An empty file names no device: nothing is written, and the file is only archived.
+			if (ecs.DeviceID != null)
 			{
-				Startup.Log("Creating " + deviceFolder);
-				Directory.CreateDirectory(deviceFolder);
-			}
-
-			// create a new guid for the file
-			string gfn = System.Guid.NewGuid().ToString();
-			// set the name in the structure, so we can come back and find it.
-			string filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
-			// Use this to find myself later.
-			ecs.ServerFileName = filename.Substring(9);
-			ecs.Saetze = (Lager[]) eanCodes.ToArray(typeof(Lager));
-
-			// Same input name gives the same output name, so a repeat replaces the earlier XML.
-			string newFile = deviceFolder + @"\" + @"LAGER-" + ecs.ServerFileName + @".xml";
-
-			if (File.Exists(newFile))
-			{
-				File.Delete(newFile);
-			}
-			using (FileStream stream = File.OpenWrite(newFile))
-			{
-				Startup.Log("Writing " + newFile);
+				XmlSerializer s = new XmlSerializer(typeof(LagerStamm));
 				// serialize it to the server location
-				s.Serialize(stream, ecs);
+				string deviceFolder = Configuration.ToDevice + @"\" + ecs.DeviceID.Trim();
+				EnsureInside(Configuration.ToDevice, deviceFolder);
+
+				if (!Directory.Exists(deviceFolder))
+				{
+					Startup.Log("Creating " + deviceFolder);
+					Directory.CreateDirectory(deviceFolder);
+				}
+
+				// create a new guid for the file
+				string gfn = System.Guid.NewGuid().ToString();
+				// set the name in the structure, so we can come back and find it.
+				filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
+				// Use this to find myself later.
+				ecs.ServerFileName = filename.Substring(9);
+				ecs.Saetze = (Lager[]) eanCodes.ToArray(typeof(Lager));
+
+				// Same input name gives the same output name, so a repeat replaces the earlier XML.
+				string newFile = deviceFolder + @"\" + @"LAGER-" + ecs.ServerFileName + @".xml";
+
+				if (File.Exists(newFile))
+				{
+					File.Delete(newFile);
+				}
+				using (FileStream stream = File.OpenWrite(newFile))
+				{
+					Startup.Log("Writing " + newFile);
+					// serialize it to the server location
+					s.Serialize(stream, ecs);
+				}
 			}
 			filename = Path.GetFileName(fullpath);
 			if (File.Exists(Configuration.IncomingProcessed + @"\" + filename))

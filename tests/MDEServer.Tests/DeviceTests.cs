@@ -66,6 +66,11 @@ namespace MDEServer.Tests
             Thread.Sleep(500);
             foreach (string dir in new[] { "New", "Processing", "Processed", "Error" })
                 Assert.False(File.Exists(_server.DataPath("FromDevice/" + dir + "/DEVF--A811.xml")), dir);
+
+            // A move to Processing that fails reaches the device and leaves the document in New.
+            Directory.CreateDirectory(_server.DataPath("FromDevice/Processing/DEVF--A813.xml"));
+            Assert.ThrowsAny<Exception>(() => _client.StoreDocument("DEVF", new[] { TestData.Doc("X", "A", "813", TestData.Line("4711", 1, 3)) }));
+            Assert.True(File.Exists(_server.DataPath("FromDevice/New/DEVF--A813.xml")));
         }
 
         [Fact]

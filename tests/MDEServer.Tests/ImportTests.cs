@@ -30,11 +30,12 @@ namespace MDEServer.Tests
             _server.Drop("BELPOS15.TXT", "DEVI\r\n"
                 + Belpos("4711", "b", "1501", "1", "12") + "\r\n"
                 + Belpos("4712", "b", "1501", "2", "2500", gewichtJN: "J") + "\r\n"
-                + Belpos("4713", "X", "1502", "1", "1") + "\r\n");
+                + Belpos("4713", "X", "1502", "1", "1") + "\r\n"
+                + Belpos("4714", "b", "1501", "3", "1").Substring(0, 174).TrimEnd() + "\r\n");
             Document receipt = _server.WaitForXml<Document>("ToDevice/DEVI/b1501.xml");
             Assert.Equal("E", receipt.Typ);
             Assert.Equal("DEVI", receipt.DeviceID);
-            Assert.Equal(new[] { "4711", "4712" }, receipt.Lines.Select(l => l.Artikelnummer));
+            Assert.Equal(new[] { "4711", "4712", "4714" }, receipt.Lines.Select(l => l.Artikelnummer));
             Assert.Equal(12m, receipt.Lines[0].LieferMenge);
             Assert.Equal(2.5m, receipt.Lines[1].LieferMenge);
             Assert.Equal(1.5m, receipt.Lines[0].EkPreis);
@@ -53,10 +54,13 @@ namespace MDEServer.Tests
         public void EanTabBecomesEanCodes()
         {
             _server.Drop("EANTAB_01.TXT", "DEVI\r\n" + F("4001234567890", 25) + F("4711", 25) + F("6", 8) + F("1", 8)
-                + F("10", 8) + F("12", 8) + F("SN1", 25) + "\r\nzu kurz\r\n");
+                + F("10", 8) + F("12", 8) + F("SN1", 25) + "\r\nzu kurz\r\n"
+                + F("4001234567891", 25) + F("4712", 25) + F("1", 8) + F("1", 8) + F("1", 8) + "1\r\n");
             EANCodes eans = _server.WaitForXml<EANCodes>("ToDevice/DEVI/EANCODES-01.xml");
             Assert.Equal("01", eans.ServerFileName);
-            EanCode code = Assert.Single(eans.Codes);
+            Assert.Equal(2, eans.Codes.Length);
+            Assert.Equal(new[] { "4712", "" }, new[] { eans.Codes[1].ArtikelNr, eans.Codes[1].Sn });
+            EanCode code = eans.Codes[0];
             Assert.Equal("4001234567890", code.Code);
             Assert.Equal("4711", code.ArtikelNr);
             Assert.Equal(6m, code.Menge);
@@ -67,11 +71,15 @@ namespace MDEServer.Tests
         [Fact]
         public void LagerTabBecomesLagerStamm()
         {
-            _server.Drop("LAGERTAB_02.TXT", "DEVI\r\n" + F("1", 8) + F("Haupt", 10) + F("HL", 5) + F("Hauptlager Nord", 60) + "\r\n");
+            // A blank line is skipped, and a record whose trailing spaces were cut off is read whole.
+            _server.Drop("LAGERTAB_02.TXT", "DEVI\r\n" + F("1", 8) + F("Haupt", 10) + F("HL", 5) + F("Hauptlager Nord", 60) + "\r\n\r\n"
+                + F("2", 8) + F("Neben", 10) + F("NL", 5) + "Nebenlager\r\n");
             LagerStamm lager = _server.WaitForXml<LagerStamm>("ToDevice/DEVI/LAGER-02.xml");
-            Lager l = Assert.Single(lager.Saetze);
+            Assert.Equal(2, lager.Saetze.Length);
+            Lager l = lager.Saetze[0];
             Assert.Equal("HL", l.Kuerzel);
             Assert.Equal("Hauptlager Nord", l.Bezeichnung);
+            Assert.Equal("Nebenlager", lager.Saetze[1].Bezeichnung);
         }
 
         [Fact]
@@ -105,9 +113,11 @@ namespace MDEServer.Tests
         public void ArtBecomesArtStamm()
         {
             _server.Drop("ART_03.TXT", "DEVI\r\n" + F("4711", 25) + F("Schraube\u0015 M8", 30) + F("Stk", 5) + "NJ" + F("L1", 8)
-                + F("1,25", 9) + F("2,50", 9) + F("2,00", 9) + F("L1", 8) + F("L2", 8) + "\r\n");
+                + F("1,25", 9) + F("2,50", 9) + F("2,00", 9) + F("L1", 8) + F("L2", 8) + "\r\n\r\n"
+                + F("4712", 25) + F("Mutter", 30) + F("Stk", 5) + "NN" + F("L1", 8) + F("1", 9) + F("2", 9) + "3\r\n");
             ArtStamm art = _server.WaitForXml<ArtStamm>("ToDevice/DEVI/ART-03.xml");
-            Artikel a = Assert.Single(art.Saetze);
+            Assert.Equal(new[] { "4711", "4712" }, art.Saetze.Select(s => s.ArtikelNr));
+            Artikel a = art.Saetze[0];
             Assert.Equal("Schraube M8", a.ArtikelText);
             Assert.Equal("J", a.ChargeJN);
             Assert.Equal(2.5m, a.VkPreis1);
@@ -184,15 +194,23 @@ namespace MDEServer.Tests
     public class ImportRefusalTests
     {
         [Fact]
-        public void ADeviceIdOutsideToDeviceIsRefused()
+        public void ARefusedFileOrAFailedPassLeavesTheWorkerRunning()
         {
             using (var server = new ServerProcess().Start())
             {
                 server.Drop("EANTAB_09.TXT", "..\\x\r\n" + F("4001", 25) + F("4711", 25) + F("1", 8) + F("1", 8) + F("1", 8) + F("1", 8) + F("", 25) + "\r\n");
-                server.WaitFor(() => !server.Running, 30, "the refusal to end the worker");
+                server.Drop("LAGERTAB_09.TXT", "DEVR\r\n" + F("1", 8) + F("Haupt", 10) + F("HL", 5) + F("Hauptlager", 60) + "\r\n");
+                server.WaitForLog("Fehler <ProcessFiles> ");
+                server.WaitForXml<LagerStamm>("ToDevice/DEVR/LAGER-09.xml");
                 Assert.False(Directory.Exists(server.DataPath("x")));
-                Assert.Empty(Directory.GetFileSystemEntries(server.DataPath("ToDevice")));
+                Assert.Equal(new[] { "DEVR" }, Directory.GetFileSystemEntries(server.DataPath("ToDevice")).Select(Path.GetFileName));
                 Assert.True(File.Exists(server.DataPath("Incoming/Processing/EANTAB_09.TXT")));
+
+                // A broken palm.xml fails every pass after the import; the export still runs.
+                File.WriteAllText(Path.Combine(server.App, "palm.xml"), "<palm><Ordner>");
+                server.WaitForLog("Fehler <ImportExportThread>: System.Xml.XmlException");
+                server.WaitForFile(server.Export(Doc("X", "A", "91", Line("4711", 1, 1)), "DEVR--A91.xml"));
+                Assert.True(server.Running);
             }
         }
     }

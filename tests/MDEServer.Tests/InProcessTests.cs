@@ -75,6 +75,13 @@ namespace MDEServer.Tests
                 Assert.EndsWith("Zeile danach" + Environment.NewLine, File.ReadAllText(rotated, ServerProcess.Oem));
                 write("Neue Datei");
                 Assert.Single(File.ReadAllLines(current));
+
+                // A second rotation on the same day adds to that day's file.
+                File.AppendAllText(current, new string('x', 1000001));
+                write("Zweite Drehung");
+                Assert.False(File.Exists(current));
+                string tag = File.ReadAllText(rotated, ServerProcess.Oem);
+                Assert.True(tag.Contains("Zeile danach") && tag.EndsWith("Zweite Drehung" + Environment.NewLine));
                 File.Delete(rotated);
             }
         }

@@ -44,6 +44,20 @@ namespace MDEServer.Tests
         }
 
         [Fact]
+        public void UnknownImporterAndExporterClassesAreLoggedAsErrors()
+        {
+            using (var server = new ServerProcess())
+            {
+                server.AppSettings["Importer"] = "Ixlevo.Fehlt";
+                server.AppSettings["Exporter"] = "Ixlevo.FehltAuch";
+                server.Start();
+                server.WaitForLog("Fehler <_importer>: System.TypeLoadException");
+                server.WaitForLog("Fehler: <_exporter>System.TypeLoadException");
+                Assert.DoesNotContain("Schnittstelle OK", server.Log());
+            }
+        }
+
+        [Fact]
         public void PurgeDeletesOldFilesFourFolderLevelsDeep()
         {
             using (var server = new ServerProcess())
