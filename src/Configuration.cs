@@ -198,7 +198,7 @@ namespace MDEServer
 			double ende;
 
 			// 1 ms is 10,000 ticks, so pause(250) waits until 2,500,000 ticks have passed.
-			ende = DateTime.Now.Ticks + (miSekunden * 10000);
+			ende = DateTime.Now.Ticks + (miSekunden * TimeSpan.TicksPerMillisecond);
 
 			while (DateTime.Now.Ticks <= ende)
 			{

@@ -90,9 +90,8 @@ namespace MDEServer
 				// Lets the list repaint while the caller keeps the UI thread busy.
 				Application.DoEvents();
 			}
-			catch (Exception err)
+			catch (Exception)
 			{
-				string msg = "Fehler: " + err;
 			}
 			// Once Startup.Fehler is set the text stays red, because nothing here resets the
 			// colour.

@@ -555,7 +555,6 @@ namespace MDEServer
         public static void CheckDirForDel(string _dir, int _tage)
         {
             string[] DateiListe;
-            string filename;
 
             Startup.Log("Dateien löschen " + _dir + " < "
             + _tage + " Tage");
@@ -564,12 +563,11 @@ namespace MDEServer
 
             foreach (string datei in DateiListe)
             {
-                filename = datei;
                 // The age is measured from the last write time, not the creation time, so a file
                 // that is still being appended to is kept.
-                if (DateTime.Now > File.GetLastWriteTime(filename).AddDays(_tage))
+                if (DateTime.Now > File.GetLastWriteTime(datei).AddDays(_tage))
                 {
-                    File.Delete(filename);
+                    File.Delete(datei);
                 }
             }
         }
@@ -956,9 +954,9 @@ namespace MDEServer
             {
                 // The worker is a background thread, so it ends with the process and does not keep
                 // it alive on its own.
-                Thread ExportFileNotification = new Thread(ImportExport.ImportExportThread);
-                ExportFileNotification.IsBackground = true; //Will mean that thread is killed when Main exits  
-                ExportFileNotification.Start();
+                Thread importExportThread = new Thread(ImportExport.ImportExportThread);
+                importExportThread.IsBackground = true; //Will mean that thread is killed when Main exits  
+                importExportThread.Start();
 
             }
             catch (Exception e)
@@ -1065,7 +1063,7 @@ namespace MDEServer
                 {
                     // Without a window, the main thread sleeps forever, so the process keeps
                     // serving until it is killed.
-                    Thread.Sleep(-1);
+                    Thread.Sleep(Timeout.Infinite);
                 }
             }
             else Log("Es sind Fehler aufgetreten ...");
