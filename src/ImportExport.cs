@@ -104,8 +104,6 @@ namespace MDEServer
                 // on, so the export below and the next pass still run.
                 try
                 {
-                    string directory = Configuration.IncomingProcessing;
-
                     // The importer only runs when no file failed to open or move. A locked file skips
                     // the whole batch until the next pass.
                     if (MoveIncomingFiles(Configuration.IncomingNew, false))
@@ -129,12 +127,12 @@ namespace MDEServer
                     }
 
                     string path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-                    string webConfig = System.IO.Path.Combine(path, "palm.xml");
+                    string palmXml = System.IO.Path.Combine(path, "palm.xml");
                     // palm.xml is read again on every pass, so changes take effect without a restart.
                     // A missing file simply skips this step.
-                    if (File.Exists(webConfig))
+                    if (File.Exists(palmXml))
                     {
-                        using (FileStream fs = File.OpenRead(webConfig))
+                        using (FileStream fs = File.OpenRead(palmXml))
                         {
                             XmlTextReader reader = new XmlTextReader(fs);
                             // With a null resolver no external DTDs or entities are fetched.
@@ -147,19 +145,19 @@ namespace MDEServer
                                     // Read moves to the text node inside the element; the second Read
                                     // then steps past it.
                                     reader.Read();
-                                    ImportExport.ordnerIxleVo = reader.Value.ToString();
+                                    ImportExport.ordnerIxleVo = reader.Value;
                                     reader.Read();
                                 }
                                 if(reader.LocalName == "ImpAutoBelegDta")
                                 {
                                     reader.Read();
-                                    ImportExport.impAutoBelegDta = reader.Value.ToString();
+                                    ImportExport.impAutoBelegDta = reader.Value;
                                     reader.Read();
                                 }
                                 if(reader.LocalName == "Ordner")
                                 {
                                     reader.Read();               
-                                    string BueroOrdner = reader.Value.ToString();
+                                    string BueroOrdner = reader.Value;
                                     // This backup file is handed to the importer only once its size
                                     // has held still long enough, like the regular incoming files.
                                     if(File.Exists(BueroOrdner+@"\Backup\ScanAppDB.PDB"))
@@ -220,13 +218,11 @@ namespace MDEServer
 
                         outfilename = processeddir + @"\" + Path.GetFileName(filename);
 
-                        string onlyName = Path.GetFileName(filename);
-                        string baseONly = Path.GetFileNameWithoutExtension(filename);
-                        string[] dir = onlyName.Split('-');
+                        string baseOnly = Path.GetFileNameWithoutExtension(filename);
                         // The file name without its extension serves as the transfer id for the
                         // exporter. It is stored in a static field, so this loop must stay
                         // single-threaded.
-                        Startup.dtaDateiId = baseONly;
+                        Startup.dtaDateiId = baseOnly;
                         using (FileStream fs = File.OpenRead(filename))
                         {
                             Document doc = (Document)serializer.Deserialize(fs);

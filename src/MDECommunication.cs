@@ -123,10 +123,10 @@ namespace MDEServer
 			string fromdir = Configuration.FromDevice + @"\New";
 			string filename = fromdir + @"\" + DocumentFileName(deviceKey, doc);
 
-			string tomdir = Configuration.FromDevice + @"\Processing";
-			if (!Directory.Exists(tomdir))
-				Directory.CreateDirectory(tomdir);
-			string newfile = tomdir + @"\" + DocumentFileName(deviceKey, doc);
+			string todir = Configuration.FromDevice + @"\Processing";
+			if (!Directory.Exists(todir))
+				Directory.CreateDirectory(todir);
+			string newfile = todir + @"\" + DocumentFileName(deviceKey, doc);
 
 			try
 			{
@@ -178,28 +178,28 @@ namespace MDEServer
 
 			foreach (string filename in files)
 			{
-				string ConvertFilename = Path.GetFileNameWithoutExtension(filename);
+				string baseName = Path.GetFileNameWithoutExtension(filename);
 				// Master data and configuration files share the folder and are skipped here by
 				// name prefix. Any other XML file has to deserialize as a Document, or the whole
 				// call throws.
-				if (ConvertFilename.ToUpper().StartsWith("EANCODES"))
+				if (baseName.ToUpper().StartsWith("EANCODES"))
 					continue;
 
-				if (ConvertFilename.ToUpper().StartsWith("CONFIGURATION"))
+				if (baseName.ToUpper().StartsWith("CONFIGURATION"))
 					continue;
 
-				if (ConvertFilename.ToUpper().StartsWith("ART"))
+				if (baseName.ToUpper().StartsWith("ART"))
 					continue;
 
-				if (ConvertFilename.ToUpper().StartsWith("LAGER"))
+				if (baseName.ToUpper().StartsWith("LAGER"))
 					continue;
 
-				Startup.Log("[" + deviceKey + "] Added " + ConvertFilename);
+				Startup.Log("[" + deviceKey + "] Added " + baseName);
 
 				using (FileStream fs = File.OpenRead(filename))
 				{
 					Document doc = (Document) serializer.Deserialize(fs);
-					doc.ServerFileName = ConvertFilename;
+					doc.ServerFileName = baseName;
 					items.Add(doc);
 				}
 			}
