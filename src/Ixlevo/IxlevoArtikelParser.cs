@@ -19,11 +19,11 @@ namespace MDEServer.Ixlevo
 		internal void ProcessArtikelFile(string fullpath)
 		{
 			#region parse file
-			ArtStamm t = new ArtStamm();
+			ArtStamm artStamm = new ArtStamm();
 			ArrayList lines = new ArrayList();
 			using(FileStream fileStream = File.OpenRead(fullpath))
 			{
-				string s=null;
+				string line=null;
 				// The ERP files are written in the OEM code page, so it is read from the registry
 				// rather than using the default ANSI encoding.
 				RegistryKey codePageKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
@@ -32,24 +32,24 @@ namespace MDEServer.Ixlevo
 				using(StreamReader reader = new StreamReader(fileStream, Encoding.GetEncoding(oemCodePage)))
 				{
 					// first line: device id
-					s=reader.ReadLine();
-					if (s!=null)
+					line=reader.ReadLine();
+					if (line!=null)
 					{
-						t.DeviceID = s;
-						s=reader.ReadLine();
+						artStamm.DeviceID = line;
+						line=reader.ReadLine();
 
 						// iterate all lines
-						while (s!=null)
+						while (line!=null)
 						{
 							// Blank lines are skipped, and a record whose trailing spaces were cut off is
 							// padded to its 113 characters.
-							if (s.Trim().Length > 0)
+							if (line.Trim().Length > 0)
 							{
-								LineParser line = new LineParser(s.PadRight(113));
+								LineParser lp = new LineParser(line.PadRight(113));
 								Artikel article = new Artikel();
 
-								article.ArtikelNr	= line.GetNext(25);
-								article.ArtikelText	= line.GetNext(30);
+								article.ArtikelNr	= lp.GetNext(25);
+								article.ArtikelText	= lp.GetNext(30);
 								// Removes character 21. After a removal, i steps back, so a second
 								// character 21 right next to it is removed too.
 								for (int i=0; i<article.ArtikelText.Length; i++)
@@ -64,18 +64,18 @@ namespace MDEServer.Ixlevo
 								article.ArtikelText = article.ArtikelText.Replace("ß", "");
 								// Field widths must match the export layout exactly:
 								// 25+30+5+1+1+8+9+9+9+8+8 = 113 characters per record.
-								article.MengenEinheit		= line.GetNext(5);	//Einheit
-								article.SeriennummerJN		= line.GetNext(1);
-								article.ChargeJN			= line.GetNext(1);
-								article.Lagerort			= line.GetNext(8);	//Lagerort
-								article.EkBetrag			= line.GetNextAsDecimal(9);
-								article.VkPreis1			= line.GetNextAsDecimal(9);
-								article.VkPreis2			= line.GetNextAsDecimal(9);
-								article.LagerAbbuchung		= line.GetNext(8);
-								article.LagerZugang			= line.GetNext(8);
+								article.MengenEinheit		= lp.GetNext(5);	//Einheit
+								article.SeriennummerJN		= lp.GetNext(1);
+								article.ChargeJN			= lp.GetNext(1);
+								article.Lagerort			= lp.GetNext(8);	//Lagerort
+								article.EkBetrag			= lp.GetNextAsDecimal(9);
+								article.VkPreis1			= lp.GetNextAsDecimal(9);
+								article.VkPreis2			= lp.GetNextAsDecimal(9);
+								article.LagerAbbuchung		= lp.GetNext(8);
+								article.LagerZugang			= lp.GetNext(8);
 								lines.Add(article);
 							}
-							s=reader.ReadLine();
+							line=reader.ReadLine();
 						}
 					}
 				}
@@ -85,18 +85,18 @@ namespace MDEServer.Ixlevo
 			#region write file
 			string filename;
 			// An empty file names no device: nothing is written, and the file is only archived.
-			if (t.DeviceID != null)
+			if (artStamm.DeviceID != null)
 			{
-				XmlSerializer s1 = new XmlSerializer(typeof(ArtStamm));
+				XmlSerializer serializer = new XmlSerializer(typeof(ArtStamm));
 
 				// file destination: <todevice>\<device>\ART-<name>.xml
-				string deviceDir = Configuration.ToDevice + "\\" + t.DeviceID.Trim();
+				string deviceDir = Configuration.ToDevice + "\\" + artStamm.DeviceID.Trim();
 				string baseFull = Path.GetFullPath(Configuration.ToDevice + "\\");
 				string deviceFull = Path.GetFullPath(deviceDir + "\\");
 				// Rejects a device id such as "..\x" that would resolve outside the ToDevice folder.
 				if (!deviceFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
 				{
-					throw new IOException("Invalid device id: " + t.DeviceID);
+					throw new IOException("Invalid device id: " + artStamm.DeviceID);
 				}
 				if (!Directory.Exists(deviceDir))
 				{
@@ -104,14 +104,13 @@ namespace MDEServer.Ixlevo
 					Directory.CreateDirectory(deviceDir);
 				}
 
-				string guid = System.Guid.NewGuid().ToString();
 				filename=Path.GetFileNameWithoutExtension(fullpath);
 				// Drops the first four characters of the name, for example "ART_123" becomes "123". A
 				// name shorter than four characters throws.
-				t.ServerFileName = filename.Substring(4);
+				artStamm.ServerFileName = filename.Substring(4);
 
-				t.Saetze = (Artikel[])lines.ToArray(typeof(Artikel));
-				string deviceFile = deviceDir + "\\ART-" + t.ServerFileName + ".xml";
+				artStamm.Saetze = (Artikel[])lines.ToArray(typeof(Artikel));
+				string deviceFile = deviceDir + "\\ART-" + artStamm.ServerFileName + ".xml";
 				// OpenWrite does not truncate, so the old file is deleted first. Otherwise a shorter
 				// XML would leave stale bytes at the end.
 				if (File.Exists(deviceFile)) 
@@ -121,7 +120,7 @@ namespace MDEServer.Ixlevo
 				using(FileStream f = File.OpenWrite(deviceFile))
 				{
 	                Startup.Log("Writing " + deviceFile);
-					s1.Serialize(f, t);
+					serializer.Serialize(f, artStamm);
 				}
 			}
 			filename = Path.GetFileName(fullpath);

@@ -82,8 +82,6 @@ namespace MDEServer.Ixlevo
 					Directory.CreateDirectory(deviceFolder);
 				}
 
-				// create a new guid for the file
-				string gfn = System.Guid.NewGuid().ToString();
 				// set the name in the structure, so we can come back and find it.
 				filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
 				// the format is EAN_MODE_VERSION
@@ -91,8 +89,7 @@ namespace MDEServer.Ixlevo
 				ecs.ServerFileName = filename.Substring(7);
 				ecs.Codes = (EanCode[]) eanCodes.ToArray(typeof(EanCode));
 
-				// Unlike the GUID, this name is stable, so re-importing the same file overwrites the
-				// earlier XML.
+				// This name is stable, so re-importing the same file overwrites the earlier XML.
 				string newFile = deviceFolder + @"\" + @"EANCODES-" + ecs.ServerFileName + @".xml";
 
 				if (File.Exists(newFile))

@@ -18,9 +18,9 @@ namespace MDEServer.Ixlevo
 		internal void ProcessLagerTabFile(string fullpath)
 		{
 			// create a name for the device configuration
-			LagerStamm ecs = new LagerStamm();
+			LagerStamm lagerStamm = new LagerStamm();
 
-			ArrayList eanCodes = new ArrayList();
+			ArrayList lagerListe = new ArrayList();
 
 			using (FileStream stream = File.OpenRead(fullpath))
 			{
@@ -32,7 +32,7 @@ namespace MDEServer.Ixlevo
 					string line = reader.ReadLine();
 					if (line != null)
 					{
-						ecs.DeviceID = line;
+						lagerStamm.DeviceID = line;
 
 						line = reader.ReadLine();
 						while (line != null)
@@ -42,14 +42,14 @@ namespace MDEServer.Ixlevo
 							if (line.Trim().Length > 0)
 							{
 								LineParser lp = new LineParser(line.PadRight(83));
-								Lager ec = new Lager();
+								Lager lager = new Lager();
 								// Layout: 8 ID, 10 short name, 5 code, 60 description.
-								ec.LagerID = lp.GetNext(8);
-								ec.KurzName = lp.GetNext(10);
-								ec.Kuerzel = lp.GetNext(5);
-								ec.Bezeichnung = lp.GetNext(60);
+								lager.LagerID = lp.GetNext(8);
+								lager.KurzName = lp.GetNext(10);
+								lager.Kuerzel = lp.GetNext(5);
+								lager.Bezeichnung = lp.GetNext(60);
 								
-								eanCodes.Add(ec);
+								lagerListe.Add(lager);
 							}
 
 							// read the next line
@@ -62,11 +62,11 @@ namespace MDEServer.Ixlevo
 
 			string filename;
 			// An empty file names no device: nothing is written, and the file is only archived.
-			if (ecs.DeviceID != null)
+			if (lagerStamm.DeviceID != null)
 			{
 				XmlSerializer s = new XmlSerializer(typeof(LagerStamm));
 				// serialize it to the server location
-				string deviceFolder = Configuration.ToDevice + @"\" + ecs.DeviceID.Trim();
+				string deviceFolder = Configuration.ToDevice + @"\" + lagerStamm.DeviceID.Trim();
 				EnsureInside(Configuration.ToDevice, deviceFolder);
 
 				if (!Directory.Exists(deviceFolder))
@@ -75,16 +75,14 @@ namespace MDEServer.Ixlevo
 					Directory.CreateDirectory(deviceFolder);
 				}
 
-				// create a new guid for the file
-				string gfn = System.Guid.NewGuid().ToString();
 				// set the name in the structure, so we can come back and find it.
 				filename = System.IO.Path.GetFileNameWithoutExtension(fullpath);
 				// Use this to find myself later.
-				ecs.ServerFileName = filename.Substring(9);
-				ecs.Saetze = (Lager[]) eanCodes.ToArray(typeof(Lager));
+				lagerStamm.ServerFileName = filename.Substring(9);
+				lagerStamm.Saetze = (Lager[]) lagerListe.ToArray(typeof(Lager));
 
 				// Same input name gives the same output name, so a repeat replaces the earlier XML.
-				string newFile = deviceFolder + @"\" + @"LAGER-" + ecs.ServerFileName + @".xml";
+				string newFile = deviceFolder + @"\" + @"LAGER-" + lagerStamm.ServerFileName + @".xml";
 
 				if (File.Exists(newFile))
 				{
@@ -94,7 +92,7 @@ namespace MDEServer.Ixlevo
 				{
 					Startup.Log("Writing " + newFile);
 					// serialize it to the server location
-					s.Serialize(stream, ecs);
+					s.Serialize(stream, lagerStamm);
 				}
 			}
 			filename = Path.GetFileName(fullpath);

@@ -32,15 +32,13 @@ namespace MDEServer.Ixlevo
 			string retVal = _line.Substring(_curPos, characters);
 			_curPos = _curPos + characters;
 			// An all-space field trims to "" and throws a FormatException.
-			decimal dec = decimal.Parse(retVal.Trim());
-			return dec;
+			return decimal.Parse(retVal.Trim());
 		}
 
 		public decimal GetRestAsDecimal()
 		{			
 			string retVal = _line.Substring(_curPos);
-			decimal dec = decimal.Parse(retVal.Trim());
-			return dec;
+			return decimal.Parse(retVal.Trim());
 		}
 
 		/// <summary>
