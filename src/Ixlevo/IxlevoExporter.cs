@@ -181,13 +181,7 @@ namespace MDEServer.Ixlevo
             // bei Kontraktabruf wird die bel.DTA.Datei zusätzlich in den DISPO-Ordner gestellt
             if (Startup.BoxBelBestellsystem && doc.Belegart == "v")
             {
-                string sKomplettVerzeichnis = Application.StartupPath;
-
                 string sDispoVerzeichnis = Startup.OrdnerIxlevoMandant + "\\DISPO";
-
-                // programm-dateinamen bestimmen
-                FileInfo fiK = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string sProgrammDateiname = fiK.Name;
 
                 string sKonsigna = sDispoVerzeichnis + "\\DatKons.ini";
                 int iCodePage = 1252;
@@ -410,8 +404,6 @@ namespace MDEServer.Ixlevo
                         {
                             // The DTA file is copied next to itself into "New", replacing a file
                             // of the same name, and then the original is deleted.
-                            string curdir = fi.DirectoryName;
-                            string curFile = fi.Name;
                             string newdir = fi.DirectoryName + "\\New\\";
                             if (!Directory.Exists(newdir))
                             {
@@ -463,7 +455,7 @@ namespace MDEServer.Ixlevo
             // Writes weight lines and CHZ charge lines for ln's article, collecting the captures
             // of every line with the same article number, not only ln. For weight articles the
             // charge sum counts cartons, because Menge then holds the weight.
-            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
+            IxlevoDTALine ldta;
 
             System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             if (ln.ChargeJN == "J" || ln.GewichtJN)
@@ -485,11 +477,11 @@ namespace MDEServer.Ixlevo
                                 }
                                 if (ln.GewichtJN)
                                 {
-                                    ch = ch + (decimal)(ev.Kartons);
+                                    ch = ch + ev.Kartons;
                                 }
                                 else
                                 {
-                                    ch = ch + (decimal)ev.Menge;
+                                    ch = ch + ev.Menge;
                                 }
                                 htChargen[ev.Charge] = ch;
                             }
@@ -563,7 +555,7 @@ namespace MDEServer.Ixlevo
         {
             // Same charge sums as SchreibeChargenUndGewichte, but only for captures on the given
             // palette; the pallet document uses this.
-            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
+            IxlevoDTALine ldta;
             System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             if (ln.ChargeJN == "J")
             {
@@ -583,11 +575,11 @@ namespace MDEServer.Ixlevo
                                 }
                                 if (ln.GewichtJN)
                                 {
-                                    ch = ch + (decimal)(ev.Kartons);
+                                    ch = ch + ev.Kartons;
                                 }
                                 else
                                 {
-                                    ch = ch + (decimal)ev.Menge;
+                                    ch = ch + ev.Menge;
                                 }
                                 htChargen[ev.Charge] = ch;
                             }
@@ -618,7 +610,6 @@ namespace MDEServer.Ixlevo
         public void SchreibeSN(ErfassungsVorgang erf, StreamWriter wrt)
         {            
             IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
-            ldta = new IxlevoDTALine(_tabDatei);
             ldta.Add("UEBER");
             ldta.Add("N");
             ldta.Add("SKZ");
@@ -634,8 +625,7 @@ namespace MDEServer.Ixlevo
         /// </summary>
         public void SchreibeGewichte(Document doc, DocumentLine ln, StreamWriter wrt, string belegart)
         {
-            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
-            System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
+            IxlevoDTALine ldta;
             if (ln.GewichtJN)
             {
                 string zeile = "";
@@ -693,8 +683,7 @@ namespace MDEServer.Ixlevo
         /// </summary>
         public void SchreibeGewichteIntern(Document doc, DocumentLine ln, StreamWriter wrt, string belegart, int palette)
         {
-            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
-            System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
+            IxlevoDTALine ldta;
             if (ln.GewichtJN)
             {
                 string zeile = "";
@@ -755,8 +744,6 @@ namespace MDEServer.Ixlevo
         public string BedNr(Document doc, DocumentLine ln, StreamWriter wrt, string belegart)
         {
             string bednr = "";
-            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
-            System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             foreach (DocumentLine dl in doc.Lines)
             {
                 if (dl.Artikelnummer == ln.Artikelnummer)
@@ -777,8 +764,6 @@ namespace MDEServer.Ixlevo
         public string InvAlternMenge(Document doc, DocumentLine ln, StreamWriter wrt, string belegart)
         {
             decimal alternmenge = 0;
-            IxlevoDTALine ldta = new IxlevoDTALine(_tabDatei);
-            System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             foreach (DocumentLine dl in doc.Lines)
             {
                 if (dl.Artikelnummer == ln.Artikelnummer)
@@ -1040,13 +1025,13 @@ namespace MDEServer.Ixlevo
             string bednr = BedNr(doc, dl, wrt, _belArt);
             if (_posMitNullMe)
             {
-                SchreibePosition(false, dl, wrt, _belArt, dl.Artikelnummer, dl.GewichtJN, (decimal)dl.Kartons, dl.LieferMenge, dl.BestellMenge, dl.VkPreis, dl.EkPreis, positionsNr, 0, bednr, _menge, _mengJN, _gewicht, _gewichtJN, _palette, _paletteJN, _urMenge, _urMengeJN, _einzelPreis, _einzelPreisJN, _ekBetrag, _ekBetragJN, _bediener, _bedienerJN, _indiFeldPos, _indiFeldPosJN, _text1Pos, _text1PosJN, _posMitNullMe, _belNrBeibehalten, dl.InternePositionsNr, _belAufloesen);
+                SchreibePosition(false, dl, wrt, _belArt, dl.Artikelnummer, dl.GewichtJN, dl.Kartons, dl.LieferMenge, dl.BestellMenge, dl.VkPreis, dl.EkPreis, positionsNr, 0, bednr, _menge, _mengJN, _gewicht, _gewichtJN, _palette, _paletteJN, _urMenge, _urMengeJN, _einzelPreis, _einzelPreisJN, _ekBetrag, _ekBetragJN, _bediener, _bedienerJN, _indiFeldPos, _indiFeldPosJN, _text1Pos, _text1PosJN, _posMitNullMe, _belNrBeibehalten, dl.InternePositionsNr, _belAufloesen);
             }
             else
             {
                 if (dl.LieferMenge > 0)
                 {
-                    SchreibePosition(false, dl, wrt, _belArt, dl.Artikelnummer, dl.GewichtJN, (decimal)dl.Kartons, dl.LieferMenge, dl.BestellMenge, dl.VkPreis, dl.EkPreis, positionsNr, 0, bednr, _menge, _mengJN, _gewicht, _gewichtJN, _palette, _paletteJN, _urMenge, _urMengeJN, _einzelPreis, _einzelPreisJN, _ekBetrag, _ekBetragJN, _bediener, _bedienerJN, _indiFeldPos, _indiFeldPosJN, _text1Pos, _text1PosJN, _posMitNullMe, _belNrBeibehalten, dl.InternePositionsNr, _belAufloesen);
+                    SchreibePosition(false, dl, wrt, _belArt, dl.Artikelnummer, dl.GewichtJN, dl.Kartons, dl.LieferMenge, dl.BestellMenge, dl.VkPreis, dl.EkPreis, positionsNr, 0, bednr, _menge, _mengJN, _gewicht, _gewichtJN, _palette, _paletteJN, _urMenge, _urMengeJN, _einzelPreis, _einzelPreisJN, _ekBetrag, _ekBetragJN, _bediener, _bedienerJN, _indiFeldPos, _indiFeldPosJN, _text1Pos, _text1PosJN, _posMitNullMe, _belNrBeibehalten, dl.InternePositionsNr, _belAufloesen);
                 }
             }
             if (_chargenImp)
@@ -1061,12 +1046,12 @@ namespace MDEServer.Ixlevo
         }
 
         // Reihenfolge: Position, Chargen der Palette, Gewichte der Palette
-        public void SchreibePositionFuerIntern(Document doc, DocumentLine dl, StreamWriter wrt, string _belArt, int palette, decimal ursprungsmenge, string _menge, bool _mengJN, string _gewicht, bool _gewichtJN, string _palette, bool _paletteJN, string _urMenge, bool _urMengeJN, string _einzelPreis, bool _einzelPreisJN, string _ekBetrag, bool _ekBetragJN, string _bediener, bool _bedienerJN, string _indiFeldPos, bool _indiFeldPosJN, string _text1Pos, bool _text1PosJN, bool _posMitNullMe, bool _belNrBeibehalten, bool _chargenImp, bool _belAufloeesen)
+        public void SchreibePositionFuerIntern(Document doc, DocumentLine dl, StreamWriter wrt, string _belArt, int palette, decimal ursprungsmenge, string _menge, bool _mengJN, string _gewicht, bool _gewichtJN, string _palette, bool _paletteJN, string _urMenge, bool _urMengeJN, string _einzelPreis, bool _einzelPreisJN, string _ekBetrag, bool _ekBetragJN, string _bediener, bool _bedienerJN, string _indiFeldPos, bool _indiFeldPosJN, string _text1Pos, bool _text1PosJN, bool _posMitNullMe, bool _belNrBeibehalten, bool _chargenImp, bool _belAufloesen)
         {
             // Pallet variant: internBeleg true makes SchreibePosition write ursprungsmenge and the
             // palette. Charges and weights are filtered by the same palette.
             string bednr = BedNr(doc, dl, wrt, _belArt);
-            SchreibePosition(true, dl, wrt, _belArt, dl.Artikelnummer, dl.GewichtJN, (decimal)dl.Kartons, dl.LieferMenge, dl.BestellMenge, dl.VkPreis, dl.EkPreis, palette, ursprungsmenge, bednr, _menge, _mengJN, _gewicht, _gewichtJN, _palette, _paletteJN, _urMenge, _urMengeJN, _einzelPreis, _einzelPreisJN, _ekBetrag, _ekBetragJN, _bediener, _bedienerJN, _indiFeldPos, _indiFeldPosJN, _text1Pos, _text1PosJN, _posMitNullMe, _belNrBeibehalten, dl.InternePositionsNr, _belAufloeesen);
+            SchreibePosition(true, dl, wrt, _belArt, dl.Artikelnummer, dl.GewichtJN, dl.Kartons, dl.LieferMenge, dl.BestellMenge, dl.VkPreis, dl.EkPreis, palette, ursprungsmenge, bednr, _menge, _mengJN, _gewicht, _gewichtJN, _palette, _paletteJN, _urMenge, _urMengeJN, _einzelPreis, _einzelPreisJN, _ekBetrag, _ekBetragJN, _bediener, _bedienerJN, _indiFeldPos, _indiFeldPosJN, _text1Pos, _text1PosJN, _posMitNullMe, _belNrBeibehalten, dl.InternePositionsNr, _belAufloesen);
             if (_chargenImp)
                 SchreibeChargenIntern(doc, dl, wrt, _belArt, palette);
             
@@ -1161,13 +1146,6 @@ namespace MDEServer.Ixlevo
                 if (dl.Frei2 == "U")
                     ltemp.Add("au", dl.Frei1);          //Gegenlagerort
 
-                decimal dtemp = 0;
-                try
-                {
-                    dtemp = decimal.Parse(dl.LieferMenge.ToString());
-                }
-                finally
-                { }
                 if (lagermengeErmitteln)
                     ltemp.Add(Startup.KalkFlagPos, "J");
                 wrt.WriteLine(ltemp.GetLine());
@@ -1338,7 +1316,6 @@ namespace MDEServer.Ixlevo
         /// </summary>
         public void SchreibeChargenInventurvorerfassung(Document doc, DocumentLine ln, StreamWriter wrt, string belegNummerCh)
         {            
-            int LAENGE_ARTIKELNUMMER = Configuration.LaengeArtikelnummer;
             string prot = "";
             string datum = doc.AdresseNr.Substring(0, 2) + "." + doc.AdresseNr.Substring(2, 2) + "." + doc.AdresseNr.Substring(4, 4);
             string uhrzeit = doc.Frei2.Substring(0, 2) + "." + doc.Frei2.Substring(2, 2) + "." + doc.Frei2.Substring(4, 4);
@@ -1376,7 +1353,7 @@ namespace MDEServer.Ixlevo
                         }
                         if (ln.GewichtJN)
                         {
-                            ch = ch + (decimal)ev.Kartons;
+                            ch = ch + ev.Kartons;
                         }
                         else
                         {
@@ -1416,7 +1393,6 @@ namespace MDEServer.Ixlevo
         /// </summary>
         public void SchreibeChargenInventurbuchung(Document doc, DocumentLine ln, StreamWriter wrt)
         {            
-            int LAENGE_ARTIKELNUMMER = Configuration.LaengeArtikelnummer;
             string uhrzeit = doc.Frei2.Substring(0, 2) + "." + doc.Frei2.Substring(2, 2) + "." + doc.Frei2.Substring(4, 4);
             System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             foreach (DocumentLine dl in doc.Lines)
@@ -1432,7 +1408,7 @@ namespace MDEServer.Ixlevo
                         }
                         if (ln.GewichtJN)
                         {
-                            ch = ch + (decimal)ev.Kartons;
+                            ch = ch + ev.Kartons;
                         }
                         else
                         {
@@ -1490,11 +1466,11 @@ namespace MDEServer.Ixlevo
                             }
                             if (ln.GewichtJN)
                             {
-                                ch = ch + (decimal)(ev.Kartons);
+                                ch = ch + ev.Kartons;
                             }
                             else
                             {
-                                ch = ch + (decimal)ev.Menge;
+                                ch = ch + ev.Menge;
                             }
                             htChargen[ev.Charge] = ch;
                         }
@@ -1550,7 +1526,6 @@ namespace MDEServer.Ixlevo
         /// </summary>
         public void SchreibeSn(Document doc, DocumentLine ln, StreamWriter wrt)
         {
-            System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             foreach (DocumentLine dl in doc.Lines)
             {
                 if (dl.Artikelnummer == ln.Artikelnummer)
@@ -1598,7 +1573,6 @@ namespace MDEServer.Ixlevo
         /// </summary>
         public void SchreibePositionText(Document doc, DocumentLine ln, StreamWriter wrt)
         {
-            System.Collections.Hashtable htChargen = new System.Collections.Hashtable();
             foreach (DocumentLine dl in doc.Lines)
             {
                 if (dl.Artikelnummer == ln.Artikelnummer)
@@ -1864,35 +1838,35 @@ namespace MDEServer.Ixlevo
             // "BWADRESSE=..." line supplies the value from its 11th character on, and a later such
             // line overrides an earlier one. The last line is checked after the loop, because the
             // loop body checks the line read before.
-            string errDatei = Configuration.Incoming + "\\SysInfo.ini";
-            if (File.Exists(errDatei) && doc.AdresseNr == "69999")
+            string iniDatei = Configuration.Incoming + "\\SysInfo.ini";
+            if (File.Exists(iniDatei) && doc.AdresseNr == "69999")
             {
-                using (var streamInput = File.OpenRead(errDatei))
+                using (var streamInput = File.OpenRead(iniDatei))
                 {
-                    string firstLine;
-                    Startup.Log("  Adress-Nummer aus INI: " + errDatei);
+                    string zeile;
+                    Startup.Log("  Adress-Nummer aus INI: " + iniDatei);
                     using (StreamReader sr = new StreamReader(streamInput))
                     {
-                        firstLine = sr.ReadLine().Trim();
+                        zeile = sr.ReadLine().Trim();
                         while (sr.Peek() > -1)
                         {
-                            if (firstLine.Length > 9)
+                            if (zeile.Length > 9)
                             {
-                                if (firstLine.Substring(0, 9) == "BWADRESSE")
+                                if (zeile.Substring(0, 9) == "BWADRESSE")
                                 {
-                                    Startup.BwAdrNummer = firstLine.Substring(10, firstLine.Length - 10);
+                                    Startup.BwAdrNummer = zeile.Substring(10, zeile.Length - 10);
                                     if (Startup.BwAdrNummer.Trim().Length > 0) Startup.Log("  BüroWARE Adress-Nummer: " + Startup.BwAdrNummer);
                                 }
                             }
-                            firstLine = sr.ReadLine().Trim();
+                            zeile = sr.ReadLine().Trim();
                         }
                         sr.Close();
                     }
-                    if (firstLine.Length > 9)
+                    if (zeile.Length > 9)
                     {
-                        if (firstLine.Substring(0, 9) == "BWADRESSE")
+                        if (zeile.Substring(0, 9) == "BWADRESSE")
                         {
-                            Startup.BwAdrNummer = firstLine.Substring(10, firstLine.Length - 10);
+                            Startup.BwAdrNummer = zeile.Substring(10, zeile.Length - 10);
                             if (Startup.BwAdrNummer.Trim().Length > 0) Startup.Log("  BüroWARE Adress-Nummer: " + Startup.BwAdrNummer);
                         }
                     }
@@ -1910,7 +1884,7 @@ namespace MDEServer.Ixlevo
             }
 
             string idBelegDatei = "";
-            string hauDatei = "";
+            string dtaName = "";
 
             // Bestellvorschlag mit Bestellsystem wird als Tab-Datei geschrieben
             if (Startup.BoxBelBestellsystem && doc.Belegart == "v")
@@ -1918,12 +1892,12 @@ namespace MDEServer.Ixlevo
                 // Order-system proposals go to the tab path in tab layout; everything else goes to
                 // the DTA path.
                 _tabDatei = true;
-                hauDatei = fullpathTab;
+                dtaName = fullpathTab;
             }
             else
-                hauDatei = fullpath;
+                dtaName = fullpath;
 
-            using (var streamInput = File.OpenWrite(hauDatei + ".tmp"))
+            using (var streamInput = File.OpenWrite(dtaName + ".tmp"))
             {    
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Nls\\CodePage");
                 int codePage = int.Parse((string)key.GetValue("OEMCP"));
@@ -2135,20 +2109,20 @@ namespace MDEServer.Ixlevo
                     // cartons add up; article, charge and weight flags come from the first line,
                     // and prices and free fields from the last. Keys are strings, so positions
                     // come out in text order, e.g. "10" before "2".
-                    SortedList slKandU = new SortedList();
-                    string krAnsKey;
+                    SortedList slPositionen = new SortedList();
+                    string posKey;
                     foreach (DocumentLine dl in doc.Lines)
                     {
                         DocumentLine docln1;
-                        krAnsKey = dl.PositionsNr.ToString();
-                        if (slKandU.ContainsKey(krAnsKey))
+                        posKey = dl.PositionsNr.ToString();
+                        if (slPositionen.ContainsKey(posKey))
                         {
-                            docln1 = (DocumentLine)slKandU[krAnsKey];
+                            docln1 = (DocumentLine)slPositionen[posKey];
                         }
                         else
                         {
                             docln1 = new DocumentLine();
-                            slKandU[krAnsKey] = docln1;
+                            slPositionen[posKey] = docln1;
                             docln1.Artikelnummer = dl.Artikelnummer;
                             docln1.ChargeJN = dl.ChargeJN;
                             docln1.GewichtJN = dl.GewichtJN;
@@ -2162,9 +2136,9 @@ namespace MDEServer.Ixlevo
                         docln1.Frei1 = dl.Frei1;
                         docln1.Frei2 = dl.Frei2;
                     }
-                    foreach (string sk in slKandU.Keys)
+                    foreach (string sk in slPositionen.Keys)
                     {
-                        dlold = (DocumentLine)slKandU[sk];
+                        dlold = (DocumentLine)slPositionen[sk];
                         // int.Parse(sk) turns the key back into the position number, which
                         // SchreibePosition receives as its palette value.
                         SchreibePositionWeWa(doc, dlold, dta, Startup.WaLiBelArt, int.Parse(sk), Startup.WaLiMenge, Startup.BoxWaLiMenge, Startup.WaLiGewicht, Startup.BoxWaLiGewicht, Startup.WaLiPalette, Startup.BoxWaLiPalette, Startup.WaLiUrMenge, Startup.BoxWaLiUrMenge, Startup.WaLiEinzPreis, Startup.BoxWaLiEinzPreis, Startup.WaLiEkBetrag, Startup.BoxWaLiEkBetrag, Startup.WaLiBediener, Startup.BoxWaLiBediener, Startup.WaLiIndivFeldPos, Startup.BoxWaLiIndivFeldPos, Startup.WaLiText1Pos, Startup.BoxWaLiText1Pos, Startup.BoxWaLiPosMitNullMe, Startup.BoxWaLiBelNrBeibehalten, Startup.BoxWaLiChargenImp, Startup.BoxWaLiBelAufloesen);
